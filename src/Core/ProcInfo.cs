@@ -4,15 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace PulseTM.Core;
 
-public enum ProcKind
-{
-    Risk,
-    Background,
-    App,
-    Service,
-    System
-}
-
 public sealed class ProcInfo
 {
     public int Pid;

@@ -259,7 +259,7 @@ public sealed class Sampler : IDisposable
         var alive = new HashSet<string>();
         foreach (var p in s.Procs)
         {
-            if (net != null && net.TryGetValue(p.Pid, out var nv)) { p.NetSend = nv.tx; p.NetRecv = nv.rx; }
+            if (net != null && net.TryGetValue(p.Pid, out var nv)) { p.NetSend = nv.send; p.NetRecv = nv.recv; }
             if (frames != null && frames.TryGetValue(p.Pid, out var fr)) { p.Fps = fr.Fps; p.FrameMs = fr.AvgMs; p.LowFps = fr.LowFps; }
             p.HasInternet = _internetPids.Contains(p.Pid);
             if (p.Path != null)

@@ -7,8 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PulseTM.Core;
-using PulseTM.Integrations;
-using PulseTM.Native;
 using Drawing = System.Drawing;
 
 namespace PulseTM.Pages

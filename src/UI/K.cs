@@ -180,11 +180,23 @@ public static class K
         var m = new ContextMenu();
         // A bare "-" string becomes a separator; any other item is added as it is.
         foreach (var i in items) m.Items.Add(i is string s && s == "-" ? new Separator() : i);
+        // Items that act on one row are disabled while the grid or list has several rows selected.
+        m.Opened += (_, _) =>
+        {
+            bool many = m.PlacementTarget is MultiSelector { SelectedItems.Count: > 1 } || m.PlacementTarget is ListBox { SelectedItems.Count: > 1 };
+            foreach (var i in m.Items) if (i is MenuItem mi && (bool)mi.GetValue(SingleRowProperty)) mi.IsEnabled = !many;
+        };
         return m;
     }
-    public static MenuItem MI(string header, Action? click, string? gesture = null, bool enabled = true)
+    static readonly DependencyProperty SingleRowProperty = DependencyProperty.RegisterAttached("SingleRow", typeof(bool), typeof(K));
+    /// <summary>
+    /// multi marks an item that acts on every selected row; an enabled item without it is one
+    /// that K.Menu disables while more than one row is selected.
+    /// </summary>
+    public static MenuItem MI(string header, Action? click, string? gesture = null, bool enabled = true, bool multi = false)
     {
         var m = new MenuItem { Header = header, InputGestureText = gesture ?? "", IsEnabled = enabled };
+        if (enabled && !multi) m.SetValue(SingleRowProperty, true);
         if (click != null) m.Click += (_, _) => click();
         return m;
     }

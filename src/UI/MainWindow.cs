@@ -94,7 +94,7 @@ public sealed class MainWindow : Window
         Alerts.Fired += e => Dispatcher.BeginInvoke(() =>
         {
             // Only alerts marked Notify reach the tray, with an extra line when a trace was saved.
-            if (e.Notify) _tray?.Notify("PulseTM alert", e.Message + (e.TracePath != null ? "\nA trace of the moment was saved." : ""));
+            if (e.Notify) _tray?.Notify("PulseTM alert", e.Message + (e.TracePath != null ? "\nA trace of the moment was saved." : ""), true);
         });
     }
 

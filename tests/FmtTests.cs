@@ -1,0 +1,10 @@
+using PulseTM.Core;
+using Xunit;
+
+namespace PulseTM.Tests;
+
+public class FmtTests
+{
+    [Fact]
+    public void Placeholder() => Assert.NotNull(typeof(Fmt));
+}
