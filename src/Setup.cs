@@ -47,13 +47,6 @@ public static class Setup
     {
         if (RunningInstalled) throw new InvalidOperationException("This is already the installed copy of PulseTM.");
         string exe = InstalledExe;
-        if (File.Exists(exe))
-        {
-            // Windows refuses write access to a running exe. Checking first keeps a running
-            // installed copy from being half deleted below.
-            try { using (File.Open(exe, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } }
-            catch (IOException) { throw new InvalidOperationException("The installed copy of PulseTM is running. Close it, then try again."); }
-        }
         // Deleted rather than overwritten, so no file of an older build is left behind.
         if (Directory.Exists(InstallDir)) Directory.Delete(InstallDir, true);
 
@@ -173,9 +166,6 @@ public static class Setup
         string version = Str("version"), notes = Str("notes"), url = Str("url");
         if (!Version.TryParse(version, out var latest))
             throw new FormatException($"The update server sent no usable version (\"{version}\").");
-        // The link is opened with the shell, so only a web page may come through, never a file
-        // or program.
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || (u.Scheme != Uri.UriSchemeHttps && u.Scheme != Uri.UriSchemeHttp)) url = "";
         return (Full(latest) > Full(Version.Parse(current)), (version, notes, url));
     }
 

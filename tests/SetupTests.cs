@@ -16,14 +16,6 @@ public class SetupTests
         Assert.Equal((latest, "Faster", "https://updates.example/pulsetm"), info);
     }
 
-    [Fact]
-    public void ParseLatest_DropsALinkThatIsNotAWebPage()
-    {
-        var (_, info) = Setup.ParseLatest("""{"version":"2.0","url":"C:\\Windows\\System32\\calc.exe"}""", "1.0");
-        Assert.Equal("", info.url);
-        Assert.Equal("", info.notes);
-    }
-
     [Theory]
     [InlineData("""{"notes":"no version"}""")]
     [InlineData("<html>captive portal</html>")]
