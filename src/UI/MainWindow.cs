@@ -352,6 +352,8 @@ public sealed class MainWindow : Window
     // ---------------------------------------------------------------- nav
 
     private NavDef? Find(string key) => _nav.FirstOrDefault(n => n.Key == key);
+    /// <summary>A page once it has been built, else null.</summary>
+    public PageBase? PageOf(string key) => Find(key)?.Page;
 
     public void Go(string key)
     {
