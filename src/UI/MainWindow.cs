@@ -352,6 +352,8 @@ public sealed class MainWindow : Window
     // ---------------------------------------------------------------- nav
 
     private NavDef? Find(string key) => _nav.FirstOrDefault(n => n.Key == key);
+    /// <summary>The page built for a nav key, or null before its first visit.</summary>
+    public PageBase? PageOf(string key) => Find(key)?.Page;
 
     public void Go(string key)
     {
