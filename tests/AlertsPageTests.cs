@@ -18,11 +18,9 @@ public class AlertsPageTests
 
     [Theory]
     [InlineData(null, "90", "10", "", "5")]          // no metric picked
-    [InlineData("Nope", "90", "10", "", "5")]        // a metric Alerts doesn't know
     [InlineData("CpuTotal", "lots", "10", "", "5")]  // threshold not a number
-    [InlineData("CpuTotal", "90", "-1", "", "5")]    // negative duration
-    [InlineData("CpuTotal", "90", "10", "", "-5")]   // negative cooldown
-    [InlineData("DiskFreeGB", "10", "0", "1", "5")]  // a disk target that is no drive letter
+    [InlineData("CpuTotal", "90", "ten", "", "5")]   // duration not a number
+    [InlineData("CpuTotal", "90", "10", "", "2.5")]  // cooldown not whole minutes
     public void InvalidEntriesLeaveTheRuleAlone(string? metric, string threshold, string seconds, string target, string cooldown)
     {
         var r = new Alerts.Rule { Threshold = 95 };

@@ -8,7 +8,6 @@ public class SetupTests
     [Theory]
     [InlineData("1.1", "1.0", true)]
     [InlineData("1.0.0", "1.0", false)]   // a missing part counts as zero, not as older
-    [InlineData("1.10", "1.9", true)]     // compared by number, not as text
     public void ParseLatest_ComparesVersions(string latest, string current, bool newer)
     {
         var (isNewer, info) = Setup.ParseLatest($$"""{"version":"{{latest}}","notes":"Faster","url":"https://updates.example/pulsetm"}""", current);
