@@ -10,7 +10,7 @@ public class BenchTests
     public void ShortRunMeasuresEverythingAndRemovesItsFile()
     {
         var phases = new List<string>();
-        var r = Bench.Run("Test CPU", TimeSpan.FromMilliseconds(60), (p, _) => { if (!phases.Contains(p)) phases.Add(p); }, CancellationToken.None);
+        var r = Bench.Run("Test CPU", TimeSpan.FromMilliseconds(20), (p, _) => { if (!phases.Contains(p)) phases.Add(p); }, CancellationToken.None);
 
         Assert.Equal(new[] { Bench.CpuOne, Bench.CpuAll, Bench.Memory, Bench.DiskWrite, Bench.DiskRead }, phases);
         Assert.All(new[] { r.SingleScore, r.MultiScore, r.MemBps, r.WriteBps, r.ReadBps }, v => Assert.True(v > 0 && double.IsFinite(v)));
@@ -19,15 +19,16 @@ public class BenchTests
         Assert.False(File.Exists(Bench.TempFile));
     }
 
-    // Cancelled as each phase starts: the run stops well before that phase's time is up, and the
-    // disk test's temporary file is still deleted.
+    // Cancelled as each phase starts: nothing is reported after that, the run stops well before
+    // the CPU threads' time is up, and the disk test's temporary file is still deleted. The disk
+    // loops report every block, so they need no long phases before them.
     [Theory]
-    [InlineData(Bench.CpuAll)]
-    [InlineData(Bench.DiskWrite)]
-    [InlineData(Bench.DiskRead)]
-    public void CancelStopsTheRun(string at)
+    [InlineData(Bench.CpuAll, 200)]
+    [InlineData(Bench.DiskWrite, 10)]
+    [InlineData(Bench.DiskRead, 10)]
+    public void CancelStopsTheRun(string at, int perTestMs)
     {
-        var perTest = TimeSpan.FromMilliseconds(200);
+        var perTest = TimeSpan.FromMilliseconds(perTestMs);
         using var cts = new CancellationTokenSource();
         var sw = new Stopwatch();
         int reportsAfter = 0;
@@ -38,7 +39,7 @@ public class BenchTests
         }, cts.Token));
         Assert.True(sw.IsRunning, "the phase was reached");
         Assert.Equal(0, reportsAfter);
-        Assert.True(sw.Elapsed < perTest, $"stopped after {sw.Elapsed.TotalMilliseconds} ms");
+        Assert.True(sw.Elapsed < TimeSpan.FromMilliseconds(100), $"stopped after {sw.Elapsed.TotalMilliseconds} ms");
         Assert.False(File.Exists(Bench.TempFile));
     }
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -40,6 +41,7 @@ internal static class Bench
     const int MemBytes = 256 << 20;               // well past any CPU cache
     const int Block = 4 << 20;
     const long MaxDiskBytes = 1L << 30;           // the write stops at whichever comes first: this or the time
+    const FileOptions NoBuffering = (FileOptions)0x20000000;
     static long _sink;                            // keeps the JIT from dropping the workload
 
     /// <summary>The temporary file of the disk test, in the temp folder (on the system drive).</summary>
@@ -112,8 +114,10 @@ internal static class Bench
 
     static (double write, double read) Disk(string path, TimeSpan dur, Action<string, double> report, CancellationToken tok)
     {
-        // Random data, so a drive that compresses or deduplicates can't shortcut the write.
-        var buf = new byte[Block];
+        // Random data, so a drive that compresses or deduplicates can't shortcut the write. The
+        // block is a 4 KB-aligned slice of a pinned array, which the unbuffered read needs.
+        var raw = GC.AllocateUninitializedArray<byte>(Block + 4096, pinned: true);
+        var buf = raw.AsSpan((int)((4096 - Marshal.UnsafeAddrOfPinnedArrayElement(raw, 0) % 4096) % 4096), Block);
         Random.Shared.NextBytes(buf);
         try
         {
@@ -138,7 +142,9 @@ internal static class Bench
             report(DiskRead, 0);
             long read = 0; int n;
             sw.Restart();
-            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 0, FileOptions.SequentialScan))
+            // NoBuffering (FILE_FLAG_NO_BUFFERING) reads the drive, not the file cache that still
+            // holds what was just written.
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None, 0, FileOptions.SequentialScan | NoBuffering))
                 while ((n = fs.Read(buf)) > 0)
                 {
                     tok.ThrowIfCancellationRequested();

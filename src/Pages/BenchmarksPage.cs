@@ -49,8 +49,8 @@ public sealed class BenchmarksPage : PageBase
 
         var note = K.T($"Each test runs for about {PerTest.TotalSeconds:0} seconds. CPU scores are millions of steps per second of a fixed integer workload, "
             + "on one thread and on every logical processor. Memory copy moves a 256 MB buffer. The disk test writes a temporary file "
-            + "in the temp folder (write-through, up to 1 GB), reads it back and deletes it; the read comes right after the write, "
-            + "so part of it may be served from the Windows file cache. Close busy programs for steady numbers.", 11, "TextFaint");
+            + "in the temp folder (write-through, up to 1 GB), reads it back past the file cache and deletes it. "
+            + "Close busy programs for steady numbers.", 11, "TextFaint");
         note.TextWrapping = TextWrapping.Wrap; note.TextTrimming = TextTrimming.None; note.Margin = new Thickness(0, 0, 0, 10);
         Grid.SetRow(note, 2); Children.Add(note);
 
