@@ -41,6 +41,7 @@ public sealed class SummaryPage : PageBase
     // Hist.Temp records the hottest thermal zone, while this page shows CpuTempBest (the sensor
     // reading where one runs), so the tile keeps its own history of that figure.
     readonly Series _cpuTemp = new(Hist.N, p => p.Temp) { Max = 110 };
+    Snapshot? _tempOf;
     readonly VfdHeader _vfd = new() { FontSize = 18, Height = 34 };
     readonly Tile _cpu, _mem, _gpu, _disk, _net, _temp;
     readonly TopList _top = new();
@@ -106,7 +107,8 @@ public sealed class SummaryPage : PageBase
 
     public override void OnSample(Snapshot s)
     {
-        _cpuTemp.Add(s.CpuTempBest);
+        // MainWindow hands the last sample again each time the page is shown; it is recorded once.
+        if (s != _tempOf) { _tempOf = s; _cpuTemp.Add(s.CpuTempBest); }
         if (!IsVisible) return;
 
         // The sampler reads the CPU name on its own thread once it starts, after this page exists.
