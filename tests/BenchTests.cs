@@ -44,7 +44,7 @@ public class BenchTests
     }
 
     [Fact]
-    public void SavedResultsListNewestFirstAndClear()
+    public void SavedResultsListNewestFirst()
     {
         var dir = Directory.CreateTempSubdirectory("pulsetm-bench-").FullName;
         try
@@ -60,10 +60,6 @@ public class BenchTests
             Assert.Equal(new[] { "C", "B", "A" }, loaded.Select(r => r.Cpu));
             Assert.Equal(saved.Select(r => r.Cpu), loaded.Select(r => r.Cpu));
             Assert.Equal(3e9, loaded[0].MemBps);
-
-            Bench.Clear(path);
-            Assert.Empty(Bench.Load(path));
-            Assert.Single(Bench.Save(path, new Bench.Result { Time = t0 }));
 
             File.WriteAllText(path, "{ not json");
             Assert.Empty(Bench.Load(path));

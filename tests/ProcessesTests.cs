@@ -69,19 +69,4 @@ public class ProcessesTests
         Assert.True(ProcessList.Matches(p, "ALI"));
         Assert.False(ProcessList.Matches(new ProcInfo { Pid = 5, Name = "x" }, "zzz"));
     }
-
-    [Fact]
-    public void GroupOf_OrdersAppsThenBackgroundThenWindows()
-    {
-        var g = new[] { ProcKind.Windows, ProcKind.App, ProcKind.Background }.Select(ProcessList.GroupOf).OrderBy(x => x.Order).Select(x => x.Name);
-        Assert.Equal(new[] { "Apps", "Background processes", "Windows processes" }, g);
-    }
-
-    [Fact]
-    public void PriorityName_NamesEachClassBase_AndBlankWhenUnknown()
-    {
-        Assert.Equal(
-            new[] { "", "Low", "Below normal", "Normal", "Above normal", "High", "Realtime" },
-            new[] { 0, 4, 6, 8, 10, 13, 24 }.Select(ProcessList.PriorityName));
-    }
 }

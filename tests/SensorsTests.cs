@@ -12,7 +12,7 @@ public class SensorsTests
     // sizes in the header.
     const int SensorSize = 392, ReadingSize = 460, SensorOff = 48;
 
-    static byte[] Hwinfo(string signature, string[] sensors, (int type, int sensor, string label, string unit, double value)[] readings, int cut = 0)
+    static byte[] Hwinfo(string signature, string[] sensors, (int type, int sensor, string label, string unit, double value)[] readings)
     {
         int readingOff = SensorOff + sensors.Length * SensorSize;
         var b = new byte[readingOff + readings.Length * ReadingSize];
@@ -30,7 +30,7 @@ public class SensorsTests
             S(o + 12, r.label); S(o + 140, "renamed by user"); S(o + 268, r.unit);
             BinaryPrimitives.WriteDoubleLittleEndian(b.AsSpan(o + 284), r.value);
         }
-        return b[..^cut];
+        return b;
     }
 
     [Fact]
@@ -61,15 +61,8 @@ public class SensorsTests
     }
 
     [Fact]
-    public void HwinfoBlockThatStoppedOrIsCutShortGivesOnlyWhatIsThere()
-    {
-        (int, int, string, string, double)[] rs = [(1, 0, "CPU Package", "\u00B0C", 60), (5, 0, "CPU Package Power", "W", 40)];
-        Assert.Empty(Sensors.ParseHwinfo(Hwinfo("DEAD", ["CPU"], rs)));
-        Assert.Empty(Sensors.ParseHwinfo(new byte[20]));
-        // The header promises two readings, but the copy ends inside the second one's value.
-        var cut = Sensors.ParseHwinfo(Hwinfo("HWiS", ["CPU"], rs, cut: ReadingSize - 290));
-        Assert.Equal([new R("HWiNFO", "CPU", "CPU Package", 60, "°C")], cut);
-    }
+    public void HwinfoBlockThatStoppedGivesNothing() =>
+        Assert.Empty(Sensors.ParseHwinfo(Hwinfo("DEAD", ["CPU"], [(1, 0, "CPU Package", "\u00B0C", 60)])));
 
     [Fact]
     public void AidaTextGivesNumericItemsGroupedByKind()

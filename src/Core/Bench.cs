@@ -179,6 +179,4 @@ internal static class Bench
         File.WriteAllText(path, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
         return all;
     }
-
-    public static void Clear(string path) => File.Delete(path);
 }

@@ -91,11 +91,4 @@ public static class AppUsage
     {
         lock (_lock) return _h.Apps.Values.Select(r => r.Copy()).ToList();
     }
-
-    /// <summary>Empties the history and saves that, so it stays empty if PulseTM doesn't exit cleanly.</summary>
-    public static void Clear()
-    {
-        lock (_lock) _h = new History();
-        Save();
-    }
 }

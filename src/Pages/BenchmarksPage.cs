@@ -12,7 +12,7 @@ public sealed class BenchmarksPage : PageBase
     static readonly TimeSpan PerTest = TimeSpan.FromSeconds(3);
     static string FilePath => Path.Combine(App.DataDir, "benchmarks.json");
 
-    readonly Button _run, _cancel, _clear;
+    readonly Button _run, _cancel;
     readonly HSegBar _bar = new() { ColorOf = p => p.Accent, Height = 12, SegW = 6, Gap = 2, Visibility = Visibility.Collapsed };
     readonly TextBlock _status = K.T("", 11, "TextDim"),
                        _single = V(), _multi = V(), _mem = V(), _write = V(), _read = V(), _multiLabel = K.T("All threads", 11, "TextDim");
@@ -32,8 +32,7 @@ public sealed class BenchmarksPage : PageBase
         _run = K.Btn("Run benchmarks", Start, "\uE768", "AccentBtn");
         _cancel = K.Btn("Cancel", () => _cts?.Cancel(), "\uE711");
         _cancel.IsEnabled = false;
-        _clear = K.Btn("Clear results", Clear, "\uE74D");
-        Children.Add(K.Header("\uE916", "Benchmarks", _run, _cancel, _clear));
+        Children.Add(K.Header("\uE916", "Benchmarks", _run, _cancel));
 
         var latest = new Grid { Margin = new Thickness(0, 8, 0, 8) };
         foreach (var (label, value) in new[] { (K.T("CPU, one thread", 11, "TextDim"), _single), (_multiLabel, _multi),
@@ -79,7 +78,7 @@ public sealed class BenchmarksPage : PageBase
         if (_cts != null) return;
         var cts = _cts = new CancellationTokenSource();
         string cpu = App.Sampler.CpuName;
-        _run.IsEnabled = _clear.IsEnabled = false; _cancel.IsEnabled = true;
+        _run.IsEnabled = false; _cancel.IsEnabled = true;
         _bar.Value = 0; _bar.Visibility = Visibility.Visible;
         _status.Text = "Starting…";
         // The disk phases report after every block: pass on a new phase at once, but the same one at most ten times a second.
@@ -97,20 +96,13 @@ public sealed class BenchmarksPage : PageBase
     void Done(Task<Bench.Result> t, CancellationTokenSource cts)
     {
         cts.Dispose(); _cts = null;
-        _run.IsEnabled = _clear.IsEnabled = true; _cancel.IsEnabled = false;
+        _run.IsEnabled = true; _cancel.IsEnabled = false;
         _bar.Visibility = Visibility.Collapsed;
         var err = t.Exception?.GetBaseException();
         if (err is OperationCanceledException) { _status.Text = "Cancelled: nothing was saved."; return; }
         if (err != null) { App.Log("Benchmark: " + err); _status.Text = "The run failed: " + err.Message; return; }
         _status.Text = $"Finished at {t.Result.Time:HH:mm}.";
         Safe.Run(() => Show(Bench.Save(FilePath, t.Result)), "Save benchmark result");
-    }
-
-    void Clear()
-    {
-        if (_results is not { Count: > 0 }) return;
-        if (!Dialogs.Confirm("Clear benchmark results", $"Delete all {_results.Count} saved benchmark results?", "Clear")) return;
-        Safe.Run(() => { Bench.Clear(FilePath); Show(new()); }, "Clear benchmark results");
     }
 
     void Show(List<Bench.Result> results)

@@ -52,8 +52,6 @@ public sealed class DiskSpacePage : PageBase
         var size = K.GC("Size", "SizeText", 85, true); size.SortMemberPath = "Size"; _largest.Columns.Add(size);
         _largest.Columns.Add(K.GC("Modified", "ModText", 85));
         _largest.Columns.Add(K.GC("Type", "Ext", 70));
-        _largest.ContextMenu = K.Menu(K.MI("Open file location", OpenSelectedFile));
-        _largest.MouseDoubleClick += (_, _) => OpenSelectedFile();
 
         _types.Columns.Add(K.GC("Type", "Ext", 110));
         var tsize = K.GC("Size", "SizeText", 90, true); tsize.SortMemberPath = "Size"; _types.Columns.Add(tsize);
@@ -202,10 +200,5 @@ public sealed class DiskSpacePage : PageBase
             var rest = kids.Skip(MaxChildren).ToList();
             it.Items.Add(new TreeViewItem { Header = K.T($"… {rest.Count:N0} smaller folders   {Fmt.Bytes(rest.Sum(c => c.Size))}", 11.5, "TextFaint") });
         }
-    }
-
-    void OpenSelectedFile()
-    {
-        if (_largest.SelectedItem is DiskScan.FileHit h) ProcOps.OpenLocation(Path.Combine(h.Folder, h.Name));
     }
 }

@@ -107,7 +107,7 @@ public sealed class SensorsPage : PageBase
         _status.Text = rs.Count > 0
             ? $"{rs.Count} readings from {string.Join(", ", rs.Select(r => r.Source).Distinct())}. Taken for the CPU: package " +
               $"{Fmt.Temp(s.CpuTempSensor)} and {Fmt.Watts(s.CpuPowerSensor)}, core {Volts(s.CpuVcore)}."
-            : "For CPU package temperature, power and fan speeds, run HWiNFO64 (with Shared Memory Support on), AIDA64 or LibreHardwareMonitor in the background — PulseTM reads from whichever is running instead of installing a driver of its own.";
+            : "No sensor source is running. Settings tells which tools PulseTM reads sensors from.";
         // The blocks are rebuilt only when the set of readings changes (a tool started or
         // stopped); otherwise each sample just rewrites the values.
         if (!rs.Select(r => (r.Source, r.Sensor, r.Label)).SequenceEqual(_keys)) Rebuild(rs);
