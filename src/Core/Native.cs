@@ -94,6 +94,38 @@ public static class Native
     [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "LookupAccountSidW")]
     static extern bool LookupAccountSid(string? system, IntPtr sid, StringBuilder name, ref int nameLen, StringBuilder domain, ref int domainLen, out int use);
     [DllImport("kernel32.dll")] public static extern IntPtr LocalFree(IntPtr p);
+    [StructLayout(LayoutKind.Sequential)]
+    public struct WTS_SESSION_INFO { public int SessionId; public IntPtr pWinStationName; public int State; }
+    const int WTSUserName = 5;
+    [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "WTSEnumerateSessionsW")]
+    static extern bool WTSEnumerateSessions(IntPtr server, int reserved, int version, out IntPtr info, out int count);
+    [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "WTSQuerySessionInformationW")]
+    static extern bool WTSQuerySessionInformation(IntPtr server, int sessionId, int infoClass, out IntPtr buffer, out int bytes);
+    [DllImport("wtsapi32.dll")] static extern void WTSFreeMemory(IntPtr memory);
+
+    /// <summary>
+    /// The sessions a user is signed in to, with the user name without its domain, as SidToAccount
+    /// gives it; the services session and listeners have no user name and are left out.
+    /// </summary>
+    public static List<(int Id, string User)> UserSessions()
+    {
+        var list = new List<(int Id, string User)>();
+        if (!WTSEnumerateSessions(IntPtr.Zero, 0, 1, out IntPtr buf, out int cnt)) return list;
+        try
+        {
+            int sz = Marshal.SizeOf<WTS_SESSION_INFO>();
+            for (int i = 0; i < cnt; i++)
+            {
+                int id = Marshal.PtrToStructure<WTS_SESSION_INFO>(buf + i * sz).SessionId;
+                if (!WTSQuerySessionInformation(IntPtr.Zero, id, WTSUserName, out IntPtr name, out _)) continue;
+                var user = Marshal.PtrToStringUni(name);
+                WTSFreeMemory(name);
+                if (!string.IsNullOrEmpty(user)) list.Add((id, user));
+            }
+        }
+        finally { WTSFreeMemory(buf); }
+        return list;
+    }
 
     /// <summary>The account name a SID stands for, without its domain; null when it can't be looked up.</summary>
     public static string? SidToAccount(IntPtr sid)
