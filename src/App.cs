@@ -21,7 +21,7 @@ public static class App
 {
     static readonly object _logLock = new();
     public static string DataDir { get; private set; } = null!;
-    public static Settings Settings { get; private set; } = null!;
+    public static Settings Settings { get; internal set; } = null!;
     public static Sampler Sampler { get; private set; } = null!;
     public static Recorder Recorder { get; private set; } = null!;
     public static bool IsAdmin { get; private set; }

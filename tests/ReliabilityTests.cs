@@ -8,8 +8,9 @@ public class ReliabilityTests
     [Fact]
     public void EachLogThatCannotBeReadBecomesANote()
     {
-        // No Windows event log here: every scan fails, and each must come back as a note.
         var r = Reliability.Load(7);
+        // Only where there is no Windows event log does every scan fail; each must then come back as a note.
+        if (OperatingSystem.IsWindows()) return;
         Assert.Empty(r.Items);
         Assert.Empty(r.Boots);
         foreach (var what in new[] { "App crashes", "App hangs", "Blue screens", "Unexpected shutdowns", "Hardware errors", "Service crashes", "Boot times", "Boot history" })

@@ -40,8 +40,8 @@ public class SensorsTests
         [
             (1, 0, "CPU Package", "\u00B0C", 71),
             (1, 1, "GPU Temperature", "\u00B0F", 212),   // shown in °F by HWiNFO, kept in °C
-            (7, 0, "Physical Memory Used", "MB", 4000),  // usage type, but not a percentage
-            (4, 0, "IA Cores Current", "A", 20),         // currents are not kept
+            (7, 0, "Physical Memory Used", "MB", 4000),  // usage type, kept with its own unit
+            (4, 0, "IA Cores Current", "A", 20),
             (5, 0, "CPU Package Power", "W", 65.5),
             (2, 9, "Vcore", "V", 1.25),                  // sensor index past the sensor array
             (7, 0, "Total CPU Usage", "%", 12.5),
@@ -52,6 +52,8 @@ public class SensorsTests
         [
             new R("HWiNFO", "CPU [#0]: DTS", "CPU Package", 71, "°C"),
             new R("HWiNFO", "GPU [#0]", "GPU Temperature", 100, "°C"),
+            new R("HWiNFO", "CPU [#0]: DTS", "Physical Memory Used", 4000, "MB"),
+            new R("HWiNFO", "CPU [#0]: DTS", "IA Cores Current", 20, "A"),
             new R("HWiNFO", "CPU [#0]: DTS", "CPU Package Power", 65.5, "W"),
             new R("HWiNFO", "", "Vcore", 1.25, "V"),
             new R("HWiNFO", "CPU [#0]: DTS", "Total CPU Usage", 12.5, "%"),
@@ -82,8 +84,10 @@ public class SensorsTests
         [
             new R("AIDA64", "System", "CPU Clock", 4200, "MHz"),
             new R("AIDA64", "System", "CPU Utilization", 12, "%"),
+            new R("AIDA64", "System", "CPU Multiplier", 42, ""),
             new R("AIDA64", "Temperatures", "CPU Package", 55, "°C"),
             new R("AIDA64", "Voltages", "CPU Core", 1.215, "V"),
+            new R("AIDA64", "Currents", "CPU", 30, "A"),
             new R("AIDA64", "Power", "CPU Package", 88.4, "W"),
             new R("AIDA64", "Fans", "CPU", 1200, "RPM"),
             new R("AIDA64", "Fan duty", "CPU", 40, "%"),

@@ -15,7 +15,7 @@ namespace PulseTM.Core;
 /// </summary>
 public static partial class Sensors
 {
-    /// <summary>One sensor value. Unit is °C, W, V, RPM, % or MHz.</summary>
+    /// <summary>One sensor value, in the unit its source gives; temperatures are always °C.</summary>
     public sealed record Reading(string Source, string Sensor, string Label, double Value, string Unit);
 
     public static double CpuTemp { get; private set; } = double.NaN;
@@ -94,14 +94,11 @@ public static partial class Sensors
             long type = U(o), sensor = U(o + 4);
             string unitText = AnsiText(b, (int)o + 268, 16);
             double value = BinaryPrimitives.ReadDoubleLittleEndian(b.AsSpan((int)o + 284, 8));
-            // Types: 1 temperature, 2 voltage, 3 fan, 5 power, 6 clock, 7 usage (4 current, 8 other
-            // and units like "MB" or "Yes/No" under usage are left out).
-            string? unit = type switch { 1 => "°C", 2 => "V", 3 => "RPM", 5 => "W", 6 => "MHz", 7 => "%", _ => null };
-            if (unit == null || (type != 1 && unitText != unit)) continue;
-            // Temperatures follow HWiNFO's display setting; the degree sign depends on the code
-            // page, so only the F is looked at.
+            // Every type is kept with the unit HWiNFO gives, except type 1 (temperature): it
+            // follows HWiNFO's display setting and the degree sign depends on the code page, so
+            // only the F is looked at and the value is kept in °C.
             if (type == 1 && unitText.EndsWith('F')) value = (value - 32) * 5 / 9;
-            list.Add(new Reading("HWiNFO", sensor < sensors.Count ? sensors[(int)sensor] : "", AnsiText(b, (int)o + 12, 128), value, unit));
+            list.Add(new Reading("HWiNFO", sensor < sensors.Count ? sensors[(int)sensor] : "", AnsiText(b, (int)o + 12, 128), value, type == 1 ? "°C" : unitText));
         }
         return list;
     }
@@ -112,9 +109,9 @@ public static partial class Sensors
     /// <summary>
     /// AIDA64's text is a run of items such as &lt;temp&gt;&lt;id&gt;TCPU&lt;/id&gt;&lt;label&gt;CPU&lt;/label&gt;&lt;value&gt;41&lt;/value&gt;&lt;/temp&gt;
     /// with no root element and labels that are not escaped, so it is matched item by item
-    /// rather than parsed as XML. Each kind becomes one sensor group. Of the "sys" items only
-    /// clocks and utilisations are numbers with a unit; dates, times and the like are left out,
-    /// as are currents.
+    /// rather than parsed as XML. Each kind becomes one sensor group, and its kind gives the unit.
+    /// Of the "sys" items, clocks and utilisations have a unit and the other numbers none;
+    /// dates, times and the like are not numbers and are left out.
     /// </summary>
     internal static List<Reading> ParseAida(string text)
     {
@@ -131,10 +128,11 @@ public static partial class Sensors
                 "duty" => ("Fan duty", "%"),
                 "volt" => ("Voltages", "V"),
                 "pwr" => ("Power", "W"),
-                "sys" => ("System", label.EndsWith("Clock") ? "MHz" : label.EndsWith("Utilization") ? "%" : null),
-                _ => ("", (string?)null),
+                "curr" => ("Currents", "A"),
+                "sys" => ("System", label.EndsWith("Clock") ? "MHz" : label.EndsWith("Utilization") ? "%" : ""),
+                var kind => (kind, ""),
             };
-            if (unit != null) list.Add(new Reading("AIDA64", group, label, v, unit));
+            list.Add(new Reading("AIDA64", group, label, v, unit));
         }
         return list;
     }
@@ -168,12 +166,15 @@ public static partial class Sensors
             foreach (ManagementBaseObject o in found)
                 using (o)
                 {
-                    string? unit = (o["SensorType"] as string) switch
+                    // WMI gives no unit; each SensorType has the one LHM shows for it.
+                    string unit = (o["SensorType"] as string) switch
                     {
-                        "Temperature" => "°C", "Power" => "W", "Voltage" => "V", "Fan" => "RPM",
-                        "Load" or "Control" => "%", "Clock" => "MHz", _ => null,
+                        "Temperature" => "°C", "Power" => "W", "Voltage" => "V", "Current" => "A", "Fan" => "RPM",
+                        "Load" or "Control" or "Level" or "Humidity" => "%", "Clock" => "MHz", "Frequency" => "Hz",
+                        "Flow" => "L/h", "Data" => "GB", "SmallData" => "MB", "Throughput" => "B/s", "TimeSpan" => "s", "Timing" => "ns",
+                        "Energy" => "mWh", "Noise" => "dBA", "Conductivity" => "µS/cm", _ => "",
                     };
-                    if (unit != null && o["Value"] is float v)
+                    if (o["Value"] is float v)
                         list.Add(new Reading("LibreHardwareMonitor", LhmHardware(o["Parent"] as string ?? ""), o["Name"] as string ?? "", v, unit));
                 }
         }

@@ -150,6 +150,6 @@ public sealed class SensorsPage : PageBase
         "V" => Volts(r.Value),
         "MHz" => Fmt.MHz(r.Value),
         "%" => Fmt.Pct(r.Value),
-        _ => r.Value.ToString("0") + " " + r.Unit,
+        _ => (r.Value.ToString("0.##") + " " + r.Unit).TrimEnd(),
     };
 }

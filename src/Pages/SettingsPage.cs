@@ -139,9 +139,10 @@ public sealed class SettingsPage : PageBase
             {
                 if (Dialogs.Confirm("Reset", "Reset all settings to defaults? (restart PulseTM afterwards)", "Reset"))
                 {
-                    // Only the file is deleted; App.Settings in memory keeps its values, so any
-                    // later Save before a restart writes them back. Delete failures are ignored.
+                    // App.Settings starts over from the defaults too, so the Save on exit can't
+                    // write the old values back. Delete failures are ignored.
                     try { File.Delete(Path.Combine(App.DataDir, "settings.json")); } catch { }
+                    App.Settings = new Settings();
                 }
             }, "\uE777", "Btn"), 8, 0, 0, 0),
             App.IsAdmin ? null : K.M(K.Btn("Restart as administrator", App.RestartAsAdmin, "\uEA18", "Btn"), 8, 0, 0, 0)));

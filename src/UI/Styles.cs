@@ -8,8 +8,9 @@ namespace PulseTM.UI;
 
 /// <summary>
 /// The control styles FindResource asks for ("Btn", "AccentBtn", "FlatBtn", "Chip", "Nav") and the
-/// default grid, header and text box styles. Templates are built in code, and every colour is a
-/// DynamicResource on the keys Theme.Apply sets, so a theme switch restyles without a rebuild.
+/// default grid, header, text box, check box and menu item styles. Templates are built in code, and
+/// every colour is a DynamicResource on the keys Theme.Apply sets, so a theme switch restyles
+/// without a rebuild.
 /// </summary>
 public static class Styles
 {
@@ -31,6 +32,16 @@ public static class Styles
         tb.Setters.Add(new Setter(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center));
         tb.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(5, 0, 5, 0)));
         res[typeof(TextBox)] = tb;
+        // The system theme gives check boxes the near-black control-text colour, which beats the
+        // window's inherited "Text" and is unreadable on the dark themes.
+        var cb = new Style(typeof(CheckBox));
+        Dyn(cb, Control.ForegroundProperty, "Text");
+        res[typeof(CheckBox)] = cb;
+        // Only the menu bar's own headers sit on "Bg"; drop-down items keep the system menu-text
+        // colour because their popup keeps the light system background.
+        var mi = new Style(typeof(MenuItem));
+        mi.Triggers.Add(When(MenuItem.RoleProperty, MenuItemRole.TopLevelHeader, DynSetter(Control.ForegroundProperty, "Text")));
+        res[typeof(MenuItem)] = mi;
     }
 
     static void Dyn(Style s, DependencyProperty p, string key) => s.Setters.Add(new Setter(p, new DynamicResourceExtension(key)));
