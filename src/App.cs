@@ -73,9 +73,14 @@ public static class App
             return 0;
         }
 
-        // The mutex name is per user, so different users each get their own instance. isFirst is
-        // not acted on here.
+        // The mutex name is per user, so different users each get their own instance. A second
+        // launch waits up to 10 s for the running one to exit (Restart as administrator starts the
+        // new copy first) and otherwise quits, so one instance samples and saves. A mutex left
+        // unreleased at exit comes back abandoned, which still means it is now ours.
         using var mutex = new Mutex(true, @"PulseTM.SingleInstance." + Environment.UserName, out bool isFirst);
+        if (!isFirst)
+            try { if (!mutex.WaitOne(TimeSpan.FromSeconds(10))) return 0; }
+            catch (AbandonedMutexException) { }
 
         try
         {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace PulseTM;
 
@@ -35,6 +36,10 @@ public sealed class Settings
 
     static string FilePath => Path.Combine(App.DataDir, "settings.json");
 
+    // Left and Top stay NaN until the window is placed, and JSON has no NaN number, so both ways
+    // write and read it as the string "NaN".
+    internal static readonly JsonSerializerOptions Json = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
+
     /// <summary>
     /// Any read or parse failure falls back to defaults, and a literal "null" file also yields
     /// defaults.
@@ -44,7 +49,7 @@ public sealed class Settings
         try
         {
             if (File.Exists(FilePath))
-                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings();
+                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), Json) ?? new Settings();
         }
         catch { }
         return new Settings();
@@ -56,7 +61,7 @@ public sealed class Settings
     /// </summary>
     public void Save()
     {
-        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true })); }
+        try { File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json)); }
         catch { }
     }
 }

@@ -225,7 +225,7 @@ public static class Security
 
         if (noEmbedded)
         {
-            var catalog = CatalogFor(path, out var hash);
+            var catalog = CatalogFor(path, out var hash, out var admin);
             if (catalog != null)
             {
                 // The member tag is the file hash as uppercase hex without dashes, e.g. bytes 0A
@@ -237,6 +237,9 @@ public static class Security
                     pcwszCatalogFilePath = catalog,
                     pcwszMemberTag = tag,
                     pcwszMemberFilePath = path,
+                    // A SHA256 member tag is only checked against the catalog with the admin
+                    // context that computed it.
+                    hCatAdmin = admin,
                 };
                 var pt = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_CATALOG_INFO>());
                 try
@@ -248,6 +251,7 @@ public static class Security
                 {
                     Marshal.DestroyStructure<WINTRUST_CATALOG_INFO>(pt);
                     Marshal.FreeHGlobal(pt);
+                    CryptCATAdminReleaseContext(admin, 0);
                 }
                 if (result == 0)
                 {
@@ -265,15 +269,17 @@ public static class Security
         else { s.Status = "Invalid signature"; s.Signer = Signer(path); }
     }
 
-    /// <summary>Hashes a file (shared read) and asks the catalog database which catalog, if any, covers it.</summary>
-    static string? CatalogFor(string path, out byte[]? hash)
+    /// <summary>Hashes a file (shared read) and asks the catalog database which catalog, if any, covers it.
+    /// When one does, its admin context is handed back open for the catalog check; the caller releases it.</summary>
+    static string? CatalogFor(string path, out byte[]? hash, out nint admin)
     {
         hash = null;
         // SHA256 is tried first; a null algorithm lets the catalog admin fall back to its default
         // hash for catalogs that use the older hash.
         foreach (var alg in new[] { "SHA256", null })
         {
-            if (!CryptCATAdminAcquireContext2(out var admin, 0, alg, 0, 0)) continue;
+            if (!CryptCATAdminAcquireContext2(out admin, 0, alg, 0, 0)) continue;
+            bool keep = false;
             try
             {
                 // Shared read, write and delete access lets a file that a running process holds
@@ -294,11 +300,12 @@ public static class Security
                 // The catalog context is released before returning, whether or not the info query
                 // succeeded.
                 CryptCATAdminReleaseCatalogContext(admin, prev, 0);
-                if (ok) { hash = h; return ci.wszCatalogFile; }
+                if (ok) { hash = h; keep = true; return ci.wszCatalogFile; }
             }
             catch { }
-            finally { CryptCATAdminReleaseContext(admin, 0); }
+            finally { if (!keep) CryptCATAdminReleaseContext(admin, 0); }
         }
+        admin = 0;
         return null;
     }
 

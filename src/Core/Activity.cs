@@ -142,6 +142,7 @@ public static class Activity
             // A live PID here means the snapshot saw the process, and its start was already
             // logged.
             if (byPid.ContainsKey(kv.Key)) continue;                        // it did catch one — Started already logged
+            _cmdCache.TryRemove(kv.Key, out _);                             // gone, so no Exited will drop it
             byPid.TryGetValue(kv.Value.ppid, out var par);
             evts.Add(new Entry
             {

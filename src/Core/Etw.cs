@@ -200,7 +200,8 @@ public static class Etw
         // EVENT_TRACE_LOGFILE(x64) = 448
         var log = Marshal.AllocHGlobal(448);
         unsafe { new Span<byte>((void*)log, 448).Clear(); }
-        Marshal.WriteIntPtr(log, 8, Marshal.StringToHGlobalUni(name));
+        var logName = Marshal.StringToHGlobalUni(name);
+        Marshal.WriteIntPtr(log, 8, logName);
         // EVENT_RECORD mode is what makes the callback receive EVENT_RECORD, whose offsets the
         // handlers read.
         Marshal.WriteInt32(log, 28, unchecked((int)(PROCESS_TRACE_MODE_REAL_TIME | PROCESS_TRACE_MODE_EVENT_RECORD)));
@@ -210,8 +211,8 @@ public static class Etw
 
         var th = OpenTrace(log);
         // On failure the session just started is stopped, so it doesn't keep running without a
-        // consumer.
-        if (th == ulong.MaxValue) { App.Log($"OpenTrace {name} failed: {Marshal.GetLastWin32Error()}"); StopByName(name); return false; }
+        // consumer. The logfile block and its name are freed once nothing reads them.
+        if (th == ulong.MaxValue) { App.Log($"OpenTrace {name} failed: {Marshal.GetLastWin32Error()}"); Marshal.FreeHGlobal(logName); Marshal.FreeHGlobal(log); StopByName(name); return false; }
 
         var t = new Thread(() =>
         {
@@ -219,7 +220,7 @@ public static class Etw
             // handle is closed however it ends.
             try { ProcessTrace(new[] { th }, 1, IntPtr.Zero, IntPtr.Zero); }
             catch (Exception e) { App.Log("ProcessTrace: " + e.Message); }
-            finally { CloseTrace(th); }
+            finally { CloseTrace(th); Marshal.FreeHGlobal(logName); Marshal.FreeHGlobal(log); }
         })
         {
             // A background thread, so a blocked ProcessTrace does not keep the process alive at
@@ -300,7 +301,7 @@ public static class Etw
 
             // EVENT_HEADER.ProcessId is at 12 and TimeStamp at 16.
             int pid = *(int*)(rp + 12);
-            long ts = *(long*)(rp + 16);     // 事件时间戳(QPC)
+            long ts = *(long*)(rp + 16);     // 事件时间戳(ProcessTrace 已转为 FILETIME)
             var log = _frames.GetOrAdd(pid, static _ => new FrameLog());
             lock (log.L)
             {
@@ -325,7 +326,8 @@ public static class Etw
     public static System.Collections.Generic.Dictionary<int, FrameStats> TakeFrameStats()
     {
         var res = new System.Collections.Generic.Dictionary<int, FrameStats>();
-        long now = System.Diagnostics.Stopwatch.GetTimestamp();
+        // Stamps arrive as system time (FILETIME), so the 5 s age check needs the same clock.
+        long now = DateTime.UtcNow.ToFileTimeUtc();
         foreach (var kv in _frames)
         {
             System.Collections.Generic.List<long> stamps;

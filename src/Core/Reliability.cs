@@ -201,7 +201,7 @@ public static class Reliability
             var q = new EventLogQuery(log, PathType.LogName, xpath) { ReverseDirection = true };
             using var reader = new EventLogReader(q);
             int count = 0;
-            for (var e = reader.ReadEvent(); e != null && count < 3000; count++, e = reader.ReadEvent())
+            for (var e = reader.ReadEvent(); e != null; count++, e = count < 3000 ? reader.ReadEvent() : null)
                 using (e)
                 {
                     // A single malformed event is skipped so that it does not abort the rest of

@@ -652,7 +652,10 @@ public sealed class Sampler : IDisposable
     public void Dispose()
     {
         // Setting _stop and waking the loop lets the thread exit after the current tick instead of
-        // waiting out the interval.
-        _stop = true; _wake.Set(); try { _pdh?.Dispose(); } catch { }
+        // waiting out the interval; it is joined so the query, buffer and event are freed only
+        // once no tick uses them.
+        _stop = true; _wake.Set(); if (_thread.IsAlive) _thread.Join(); try { _pdh?.Dispose(); } catch { }
+        if (_buf != IntPtr.Zero) { Marshal.FreeHGlobal(_buf); _buf = IntPtr.Zero; }
+        _wake.Dispose();
     }
 }

@@ -199,7 +199,7 @@ public sealed class PowerPage : PageBase
         {
             // The report file is written to the temp folder, and the wait is capped at 15 seconds
             // so a stalled powercfg can't block this work forever.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powercfg.exe", $"/batteryreport /output \"{p}\"") { CreateNoWindow = true, UseShellExecute = false })?.WaitForExit(15000);
+            using (var pc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powercfg.exe", $"/batteryreport /output \"{p}\"") { CreateNoWindow = true, UseShellExecute = false })) pc?.WaitForExit(15000);
             if (File.Exists(p)) Safe.Shell(p);
             else Dialogs.Info("Battery report", "No battery report was produced (desktop PCs usually have no battery).");
         }, "Battery report");

@@ -67,9 +67,9 @@ namespace PulseTM.Pages
             var days = _days;
             // Reads the event logs off the UI thread. The day count is copied first, so a chip
             // clicked mid-load doesn't change this request. The result is applied through the
-            // Dispatcher because Apply touches controls. Overlapping loads each assign _res, and
-            // the last one to finish wins.
-            Task.Run(() => Reliability.Load(days)).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => { _res = t.Result; Apply(); })));
+            // Dispatcher because Apply touches controls. A load whose day count is no longer the
+            // chosen one is dropped, so an older range finishing last can't replace the newer.
+            Task.Run(() => Reliability.Load(days)).ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => { if (days != _days) return; _res = t.Result; Apply(); })));
         }
 
         private void Apply()

@@ -50,7 +50,8 @@ public sealed class SettingsPage : PageBase
         Check(p, "Ask before ending tasks", st.ConfirmEndTask, v => st.ConfirmEndTask = v);
         // Start-at-sign-in state is read from the Run key itself rather than from settings, so an
         // entry removed outside PulseTM shows as off.
-        bool autostart = Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue("PulseTM") != null;
+        bool autostart;
+        using (var run = Registry.CurrentUser.OpenSubKey(RunKey)) autostart = run?.GetValue("PulseTM") != null;
         Check(p, "Start PulseTM when I sign in", autostart, v =>
         {
             Safe.Run(() =>
@@ -120,7 +121,8 @@ public sealed class SettingsPage : PageBase
         // Windows launches whatever the Image File Execution Options "Debugger" value names in
         // place of taskmgr.exe. A missing key or value leaves dbg null, which shows the "not
         // replaced" text.
-        string? dbg = Registry.LocalMachine.OpenSubKey(Ifeo)?.GetValue("Debugger") as string;
+        string? dbg;
+        using (var key = Registry.LocalMachine.OpenSubKey(Ifeo)) dbg = key?.GetValue("Debugger") as string;
         // The match is a case-insensitive substring test, so a Debugger value set by some other
         // tool still counts as not replaced.
         var r1 = K.T(dbg != null && dbg.Contains("PulseTM", System.StringComparison.OrdinalIgnoreCase)

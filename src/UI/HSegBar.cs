@@ -22,9 +22,10 @@ public sealed class HSegBar : DrawnElement
     {
         Color col = ColorOf?.Invoke(P) ?? P.Accent;
         double w = ActualWidth, h = ActualHeight;
-        // At least 4 segments; segW stretches so the last segment ends at the right edge.
+        // At least 4 segments; segW stretches so the last segment ends at the right edge, and
+        // drops to zero, never below, when the bar is narrower than its three gaps.
         int n = Math.Max(4, (int)((w + Gap) / (SegW + Gap)));
-        double segW = (w - Gap * (n - 1)) / n;
+        double segW = Math.Max(0, (w - Gap * (n - 1)) / n);
         int on = (int)Math.Round(_v * n);
         for (int i = 0; i < n; i++)
         {
