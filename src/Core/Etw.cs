@@ -160,7 +160,7 @@ public static class Etw
         Marshal.WriteInt32(p, 116, PropsSize);            // LoggerNameOffset
         // 120 + 2048 = 2168, so the log-file name area starts right after the 2048-byte
         // logger-name area.
-        Marshal.WriteInt32(p, 112, PropsSize + 2048);     // LogFileNameOffset
+        Marshal.WriteInt32(p, 112, PropsSize + NameBytes);     // LogFileNameOffset
         return p;
     }
 
