@@ -292,14 +292,14 @@ public static class Security
                 if (len == 0) continue;
                 var h = new byte[len];
                 if (!CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle.DangerousGetHandle(), ref len, h, 0)) continue;
-                var prev = CryptCATAdminEnumCatalogFromHash(admin, h, len, 0, 0);
+                var catInfo = CryptCATAdminEnumCatalogFromHash(admin, h, len, 0, 0);
                 // Zero means no catalog in the database lists this hash.
-                if (prev == 0) continue;
+                if (catInfo == 0) continue;
                 var ci = new CATALOG_INFO { cbStruct = (uint)Marshal.SizeOf<CATALOG_INFO>() };
-                bool ok = CryptCATCatalogInfoFromContext(prev, ref ci, 0);
+                bool ok = CryptCATCatalogInfoFromContext(catInfo, ref ci, 0);
                 // The catalog context is released before returning, whether or not the info query
                 // succeeded.
-                CryptCATAdminReleaseCatalogContext(admin, prev, 0);
+                CryptCATAdminReleaseCatalogContext(admin, catInfo, 0);
                 if (ok) { hash = h; keep = true; return ci.wszCatalogFile; }
             }
             catch { }

@@ -87,7 +87,7 @@ public static class Etw
     /// <summary>
     /// Treats timestamps as 100 ns ticks, so 10,000 ticks = 1 ms.
     /// </summary>
-    const double QpcToMs = 1000.0 / 10_000_000.0;
+    const double TicksToMs = 1000.0 / 10_000_000.0;
 
     public static void Start()
     {
@@ -294,9 +294,9 @@ public static class Etw
         {
             byte* rp = (byte*)rec;
             var prov = *(Guid*)(rp + 24);
-            ushort opcode = *(ushort*)(rp + 40);
-            bool dxgi = prov == DxgiGuid && (opcode == 42 || opcode == 55);
-            bool d3d9 = prov == D3D9Guid && opcode == 1;
+            ushort eventId = *(ushort*)(rp + 40);
+            bool dxgi = prov == DxgiGuid && (eventId == 42 || eventId == 55);
+            bool d3d9 = prov == D3D9Guid && eventId == 1;
             if (!dxgi && !d3d9) return;
 
             // EVENT_HEADER.ProcessId is at 12 and TimeStamp at 16.
@@ -341,12 +341,12 @@ public static class Etw
             }
             // Three stamps are needed for two intervals. A log holding only the carried-over stamp
             // for over 5 s is removed.
-            if (stamps.Count < 3) { if ((now - kv.Value.Last) * QpcToMs > 5000) _frames.TryRemove(kv.Key, out _); continue; }
+            if (stamps.Count < 3) { if ((now - kv.Value.Last) * TicksToMs > 5000) _frames.TryRemove(kv.Key, out _); continue; }
 
             var ms = new System.Collections.Generic.List<double>(stamps.Count - 1);
             for (int i = 1; i < stamps.Count; i++)
             {
-                double d = (stamps[i] - stamps[i - 1]) * QpcToMs;
+                double d = (stamps[i] - stamps[i - 1]) * TicksToMs;
                 if (d > 0 && d < 1000) ms.Add(d);   // 间隔 > 1s 视为暂停
             }
             if (ms.Count < 2) continue;

@@ -293,10 +293,10 @@ public static class HwInfo
         foreach (var o in Q("SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem"))
         {
             double.TryParse(S(o, "TotalVisibleMemorySize"), out double visibleKB);
-            double motherboardKB = Ram.Sum(r => r.Capacity);
+            double installedBytes = Ram.Sum(r => r.Capacity);
             // Capacity is in bytes and the visible size in KB, hence × 1024. Example:
             // 17,179,869,184 − 16,600,000 × 1024 = 181,469,184 bytes.
-            if (motherboardKB > 0 && visibleKB > 0) HardwareReserved = Math.Max(0, motherboardKB - visibleKB * 1024);
+            if (installedBytes > 0 && visibleKB > 0) HardwareReserved = Math.Max(0, installedBytes - visibleKB * 1024);
         }
     }
 

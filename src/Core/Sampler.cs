@@ -34,7 +34,7 @@ public sealed class Sampler : IDisposable
     private readonly Dictionary<int, string> _users = new();
     private readonly Dictionary<string, string> _paths = new();
     private readonly Dictionary<string, string> _descs = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (string vendor, double total)> _gpuNames = new();
+    private readonly Dictionary<string, (string name, double total)> _gpuNames = new();
     private DateTime _lastUserScan = DateTime.MinValue;
     private Stopwatch _sw = Stopwatch.StartNew();
     private long _seq;
@@ -354,7 +354,7 @@ public sealed class Sampler : IDisposable
             // Adapters with no DirectX registry entry are skipped, so only adapters named in
             // LoadGpuNames are listed.
             if (!_gpuNames.TryGetValue(luid, out var nm)) continue;
-            g.Name = nm.vendor; g.DedicatedTotal = nm.total;
+            g.Name = nm.name; g.DedicatedTotal = nm.total;
             if (g.Name.Contains("Basic Render")) continue;
             double best = 0;
             foreach (var kv in luidEngPid.Where(x => x.Key.StartsWith(luid)))
