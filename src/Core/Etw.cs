@@ -56,7 +56,7 @@ public static class Etw
 
     sealed class FrameLog
     {
-        public readonly object L = new();
+        public readonly object Sync = new();
         public System.Collections.Generic.List<long> Stamps = new(256);
         /// <summary>
         /// Timestamp of the most recent Present; TakeFrameStats drops a process from _frames once
@@ -303,7 +303,7 @@ public static class Etw
             int pid = *(int*)(rp + 12);
             long ts = *(long*)(rp + 16);     // 事件时间戳(ProcessTrace 已转为 FILETIME)
             var log = _frames.GetOrAdd(pid, static _ => new FrameLog());
-            lock (log.L)
+            lock (log.Sync)
             {
                 log.Stamps.Add(ts);
                 log.Last = ts;
@@ -331,7 +331,7 @@ public static class Etw
         foreach (var kv in _frames)
         {
             System.Collections.Generic.List<long> stamps;
-            lock (kv.Value.L)
+            lock (kv.Value.Sync)
             {
                 stamps = kv.Value.Stamps;
                 // The list is swapped under the lock so the statistics below are computed without

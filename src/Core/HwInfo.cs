@@ -149,7 +149,7 @@ public static class HwInfo
 
     // -------------------------------------------------------- WMI
 
-    static IEnumerable<ManagementObject> Q(string query, string? scope = null)
+    static IEnumerable<ManagementObject> Query(string query, string? scope = null)
     {
         // Any WMI error yields whatever was collected, possibly an empty list, so callers' loops
         // just run fewer times.
@@ -166,49 +166,49 @@ public static class HwInfo
     /// <summary>
     /// A missing or null property reads as "", so the TryParse calls below leave 0.
     /// </summary>
-    static string S(ManagementObject o, string p) { try { return o[p]?.ToString()?.Trim() ?? ""; } catch { return ""; } }
+    static string Prop(ManagementObject o, string p) { try { return o[p]?.ToString()?.Trim() ?? ""; } catch { return ""; } }
 
     static void LoadWmi()
     {
         // CPU
-        foreach (var o in Q("SELECT Manufacturer, VirtualizationFirmwareEnabled, MaxClockSpeed, SocketDesignation, Caption FROM Win32_Processor"))
+        foreach (var o in Query("SELECT Manufacturer, VirtualizationFirmwareEnabled, MaxClockSpeed, SocketDesignation, Caption FROM Win32_Processor"))
         {
-            CpuMaker = S(o, "Manufacturer");
-            CpuSocket = S(o, "SocketDesignation");
-            CpuFamily = S(o, "Caption");
-            int.TryParse(S(o, "MaxClockSpeed"), out MaxClock);
+            CpuMaker = Prop(o, "Manufacturer");
+            CpuSocket = Prop(o, "SocketDesignation");
+            CpuFamily = Prop(o, "Caption");
+            int.TryParse(Prop(o, "MaxClockSpeed"), out MaxClock);
             // VirtualizationFirmwareEnabled:与系统语言无关的布尔值
-            var v = S(o, "VirtualizationFirmwareEnabled");
+            var v = Prop(o, "VirtualizationFirmwareEnabled");
             Virtualization = v == "True" ? "Enabled" : v == "False" ? "Disabled" : "—";
             // Only the first processor is read.
             break;
         }
-        foreach (var o in Q("SELECT HypervisorPresent FROM Win32_ComputerSystem"))
+        foreach (var o in Query("SELECT HypervisorPresent FROM Win32_ComputerSystem"))
         {
-            bool hp = S(o, "HypervisorPresent") == "True";
+            bool hp = Prop(o, "HypervisorPresent") == "True";
             Hypervisor = hp ? "Yes" : "No";
             // A running hypervisor overrides the firmware-based Virtualization text.
             if (hp) Virtualization = "Enabled (in use by hypervisor)";
         }
 
         // 内存条
-        foreach (var o in Q("SELECT BankLabel, DeviceLocator, Capacity, Speed, ConfiguredClockSpeed, Manufacturer, PartNumber, FormFactor FROM Win32_PhysicalMemory"))
+        foreach (var o in Query("SELECT BankLabel, DeviceLocator, Capacity, Speed, ConfiguredClockSpeed, Manufacturer, PartNumber, FormFactor FROM Win32_PhysicalMemory"))
         {
-            double.TryParse(S(o, "Capacity"), out double cap);
-            int.TryParse(S(o, "Speed"), out int spd);
-            int.TryParse(S(o, "ConfiguredClockSpeed"), out int cfg);
-            int.TryParse(S(o, "FormFactor"), out int ff);
+            double.TryParse(Prop(o, "Capacity"), out double cap);
+            int.TryParse(Prop(o, "Speed"), out int spd);
+            int.TryParse(Prop(o, "ConfiguredClockSpeed"), out int cfg);
+            int.TryParse(Prop(o, "FormFactor"), out int ff);
             Ram.Add(new RamStick
             {
-                Bank = S(o, "DeviceLocator"),
+                Bank = Prop(o, "DeviceLocator"),
                 Capacity = cap, Speed = spd, ConfiguredSpeed = cfg,
-                Maker = S(o, "Manufacturer"), Part = S(o, "PartNumber"),
+                Maker = Prop(o, "Manufacturer"), Part = Prop(o, "PartNumber"),
                 FormFactor = ff == 8 ? "DIMM" : ff == 12 ? "SODIMM" : "—"
             });
         }
-        foreach (var o in Q("SELECT MemoryDevices FROM Win32_PhysicalMemoryArray"))
+        foreach (var o in Query("SELECT MemoryDevices FROM Win32_PhysicalMemoryArray"))
         {
-            int.TryParse(S(o, "MemoryDevices"), out int d);
+            int.TryParse(Prop(o, "MemoryDevices"), out int d);
             // Summed across all memory arrays.
             RamSlots += d;
         }
@@ -217,23 +217,23 @@ public static class HwInfo
         var sysDrive = Environment.GetFolderPath(Environment.SpecialFolder.Windows)[..1];
         var media = new Dictionary<int, (string media, string bus, string health)>();
 
-        foreach (var o in Q("SELECT DeviceId, MediaType, BusType, HealthStatus FROM MSFT_PhysicalDisk", @"root\Microsoft\Windows\Storage"))
+        foreach (var o in Query("SELECT DeviceId, MediaType, BusType, HealthStatus FROM MSFT_PhysicalDisk", @"root\Microsoft\Windows\Storage"))
         {
             // DeviceId is matched to Win32_DiskDrive.Index below. An unparsable id becomes 0.
-            int.TryParse(S(o, "DeviceId"), out int id);
-            string m = S(o, "MediaType"), b = S(o, "BusType"), h = S(o, "HealthStatus");
+            int.TryParse(Prop(o, "DeviceId"), out int id);
+            string m = Prop(o, "MediaType"), b = Prop(o, "BusType"), h = Prop(o, "HealthStatus");
             string media_ = m switch { "3" => "HDD", "4" => "SSD", "5" => "SCM", _ => "" };
             string bus = b switch { "17" => "NVMe", "11" => "SATA", "7" => "USB", "10" => "SAS", "8" => "RAID", "3" => "ATA", "15" => "Virtual", _ => "" };
             string health = h switch { "0" => "Healthy", "1" => "Warning", "2" => "Unhealthy", _ => "Unknown" };
             media[id] = (media_, bus, health);
         }
 
-        foreach (var o in Q("SELECT Index, Model, Size, SerialNumber, FirmwareRevision, InterfaceType FROM Win32_DiskDrive"))
+        foreach (var o in Query("SELECT Index, Model, Size, SerialNumber, FirmwareRevision, InterfaceType FROM Win32_DiskDrive"))
         {
-            int.TryParse(S(o, "Index"), out int idx);
-            double.TryParse(S(o, "Size"), out double size);
-            var d = new DiskHw { Index = idx, Model = S(o, "Model"), Size = size, Serial = S(o, "SerialNumber"),
-                                  Firmware = S(o, "FirmwareRevision"), Bus = S(o, "InterfaceType") };
+            int.TryParse(Prop(o, "Index"), out int idx);
+            double.TryParse(Prop(o, "Size"), out double size);
+            var d = new DiskHw { Index = idx, Model = Prop(o, "Model"), Size = size, Serial = Prop(o, "SerialNumber"),
+                                  Firmware = Prop(o, "FirmwareRevision"), Bus = Prop(o, "InterfaceType") };
             if (media.TryGetValue(idx, out var mb))
             {
                 d.Media = mb.media;
@@ -245,10 +245,10 @@ public static class HwInfo
         }
 
         // 系统驱动器与页面文件:从磁盘映射推导物理磁盘索引
-        foreach (var o in Q("SELECT Antecedent, Dependent FROM Win32_LogicalDiskToPartition"))
+        foreach (var o in Query("SELECT Antecedent, Dependent FROM Win32_LogicalDiskToPartition"))
         {
-            var ant = S(o, "Antecedent");   // ...Win32_DiskPartition.DeviceID="Disk #0, Partition #1"
-            var dep = S(o, "Dependent");    // ...Win32_LogicalDisk.DeviceID="C:"
+            var ant = Prop(o, "Antecedent");   // ...Win32_DiskPartition.DeviceID="Disk #0, Partition #1"
+            var dep = Prop(o, "Dependent");    // ...Win32_LogicalDisk.DeviceID="C:"
             int pi = ant.IndexOf("Disk #", StringComparison.Ordinal);
             if (pi < 0) continue;
             int comma = ant.IndexOf(',', pi);
@@ -260,16 +260,16 @@ public static class HwInfo
                 if (d is not null) d.IsSystem = true;
             }
         }
-        foreach (var o in Q("SELECT Name FROM Win32_PageFileUsage"))
+        foreach (var o in Query("SELECT Name FROM Win32_PageFileUsage"))
         {
-            var name = S(o, "Name");   // C:\pagefile.sys
+            var name = Prop(o, "Name");   // C:\pagefile.sys
             if (name.Length < 1) continue;
             // The partition mapping is queried again for each page file, matched by its drive
             // letter.
-            foreach (var p in Q("SELECT Antecedent, Dependent FROM Win32_LogicalDiskToPartition"))
+            foreach (var p in Query("SELECT Antecedent, Dependent FROM Win32_LogicalDiskToPartition"))
             {
-                if (!S(p, "Dependent").Contains("\"" + name[..1].ToUpper() + ":\"")) continue;
-                var ant = S(p, "Antecedent");
+                if (!Prop(p, "Dependent").Contains("\"" + name[..1].ToUpper() + ":\"")) continue;
+                var ant = Prop(p, "Antecedent");
                 int pi = ant.IndexOf("Disk #", StringComparison.Ordinal), comma = ant.IndexOf(',', pi);
                 if (pi >= 0 && int.TryParse(ant[(pi + 6)..comma], out int idx))
                 {
@@ -280,19 +280,19 @@ public static class HwInfo
         }
 
         // GPU 驱动
-        foreach (var o in Q("SELECT Name, DriverVersion, DriverDate FROM Win32_VideoController"))
+        foreach (var o in Query("SELECT Name, DriverVersion, DriverDate FROM Win32_VideoController"))
         {
-            var date = S(o, "DriverDate");   // 20260403000000.000000-000
+            var date = Prop(o, "DriverDate");   // 20260403000000.000000-000
             // The first 8 characters are rewritten as YYYY-MM-DD; shorter values are kept
             // unchanged.
             if (date.Length >= 8) date = $"{date[..4]}-{date[4..6]}-{date[6..8]}";
-            GpuDriver[S(o, "Name")] = S(o, "DriverVersion") + (date != "" ? "  (" + date + ")" : "");
+            GpuDriver[Prop(o, "Name")] = Prop(o, "DriverVersion") + (date != "" ? "  (" + date + ")" : "");
         }
 
         // Hardware Reserved = 已安装内存总量 − 系统可见内存(TotalVisibleMemorySize 单位为 KB)。
-        foreach (var o in Q("SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem"))
+        foreach (var o in Query("SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem"))
         {
-            double.TryParse(S(o, "TotalVisibleMemorySize"), out double visibleKB);
+            double.TryParse(Prop(o, "TotalVisibleMemorySize"), out double visibleKB);
             double installedBytes = Ram.Sum(r => r.Capacity);
             // Capacity is in bytes and the visible size in KB, hence × 1024. Example:
             // 17,179,869,184 − 16,600,000 × 1024 = 181,469,184 bytes.
