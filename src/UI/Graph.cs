@@ -64,8 +64,8 @@ public sealed class Graph : DrawnElement
         if (w < 10 || h < 10) return;
         // The left margin is only reserved when fixed-scale labels are drawn; autoscaled graphs
         // get no left labels.
-        double m = (ShowAxes && !Compact && !AutoScale) ? 34 : 1, mRight = (ShowAxes && !Compact && RightTop != null) ? 34 : 1, mTop = 1, mBot = 1;
-        var plot = new Rect(m, mTop, Math.Max(1, w - m - mRight), Math.Max(1, h - mTop - mBot));
+        double mLeft = (ShowAxes && !Compact && !AutoScale) ? 34 : 1, mRight = (ShowAxes && !Compact && RightTop != null) ? 34 : 1, mTop = 1, mBot = 1;
+        var plot = new Rect(mLeft, mTop, Math.Max(1, w - mLeft - mRight), Math.Max(1, h - mTop - mBot));
         Color borderCol = BorderOf?.Invoke(P) ?? P.Border;
         dc.DrawRectangle(Theme.Brush(P.GraphBg), null, plot);
         if (ShowGrid)
@@ -106,7 +106,7 @@ public sealed class Graph : DrawnElement
             // Spacing is by capacity, not count, so a partly filled series sits at the right edge
             // and grows leftward.
             double step = plot.Width / (s.Capacity - 1);
-            double lastX = plot.Right - (s.Count - 1) * step;
+            double startX = plot.Right - (s.Count - 1) * step;
 
             var line = new StreamGeometry();
             StreamGeometry? fillGeo = s.Fill ? new StreamGeometry() : null;
@@ -114,14 +114,14 @@ public sealed class Graph : DrawnElement
             using (var f = fillGeo?.Open())
             {
                 bool open = false;
-                double firstX = 0;
+                double endX = 0;
                 for (int i = 0; i < s.Count; i++)
                 {
                     double v = s[i];
-                    double x = lastX + i * step;
+                    double x = startX + i * step;
                     // A NaN gap closes the current fill figure down to the baseline and starts a
                     // new line figure at the next value.
-                    if (double.IsNaN(v)) { if (open && f != null) f.LineTo(new Point(firstX, plot.Bottom), false, false); open = false; continue; }
+                    if (double.IsNaN(v)) { if (open && f != null) f.LineTo(new Point(endX, plot.Bottom), false, false); open = false; continue; }
                     // Values clamp to 0..1 of max and are inset 1 px from the top and bottom
                     // edges.
                     double y = plot.Bottom - Math.Max(0, Math.Min(1, v / max)) * (plot.Height - 2) - 1;
@@ -130,10 +130,10 @@ public sealed class Graph : DrawnElement
                     // closed area under that run.
                     if (!open) { c.BeginFigure(p1, false, false); if (f != null) { f.BeginFigure(new Point(x, plot.Bottom), true, true); f.LineTo(p1, false, false); } open = true; }
                     else { c.LineTo(p1, true, true); f?.LineTo(p1, false, false); }
-                    // firstX holds the latest x, so the fill closes down at the end of the run.
-                    firstX = x;
+                    // endX holds the latest x, so the fill closes down at the end of the run.
+                    endX = x;
                 }
-                if (open && f != null) f.LineTo(new Point(firstX, plot.Bottom), false, false);
+                if (open && f != null) f.LineTo(new Point(endX, plot.Bottom), false, false);
             }
             line.Freeze();
             if (fillGeo != null)

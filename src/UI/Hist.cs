@@ -77,10 +77,10 @@ public static class Hist
             if (!Nets.TryGetValue(n.Id, out var ns)) Nets[n.Id] = ns = (new Series(N, P => P.Net), new Series(N, P => P.Temp, false));
             ns.D.Add(n.RecvBps * 8); ns.U.Add(n.SendBps * 8);
         }
-        foreach (var g2 in s.Gpus)
+        foreach (var gpu in s.Gpus)
         {
-            if (!Gpus.TryGetValue(g2.Luid, out var gs)) Gpus[g2.Luid] = gs = (new Series(N, P => P.Gpu), new Series(N, P => P.Mem));
-            gs.Util.Add(g2.Util); gs.Mem.Add(g2.DedicatedTotal > 0 ? g2.DedicatedUsed / g2.DedicatedTotal * 100 : double.NaN);
+            if (!Gpus.TryGetValue(gpu.Luid, out var gs)) Gpus[gpu.Luid] = gs = (new Series(N, P => P.Gpu), new Series(N, P => P.Mem));
+            gs.Util.Add(gpu.Util); gs.Mem.Add(gpu.DedicatedTotal > 0 ? gpu.DedicatedUsed / gpu.DedicatedTotal * 100 : double.NaN);
         }
         foreach (var (k, v) in s.Zones)
         {

@@ -158,28 +158,28 @@ public sealed class MiniWindow : Window
             }
 
             double tileW = (w - 16) / tiles.Length;
-            double top2 = 34, bottom = h - 30;
+            double tileTop = 34, bottom = h - 30;
             for (int i = 0; i < tiles.Length; i++)
             {
                 var t = tiles[i];
                 double x = 8 + i * tileW;
                 // The tile extends 24 px below the meter so that the label and value text drawn
                 // under it sit on the tile background.
-                dc.DrawRectangle(new SolidColorBrush(sk.Tile), null, new Rect(x + 4, top2, tileW - 8, bottom - top2 + 24));
+                dc.DrawRectangle(new SolidColorBrush(sk.Tile), null, new Rect(x + 4, tileTop, tileW - 8, bottom - tileTop + 24));
                 int seg = 12;
-                double segH = (bottom - top2 - 6) / seg;
+                double segH = (bottom - tileTop - 6) / seg;
                 // A NaN fraction (GPU or temperature unavailable) lights no segments, and any
                 // value outside 0..1 is clamped, so the meter never overruns its tile.
                 double frac = double.IsNaN(t.frac) ? 0 : Math.Max(0, Math.Min(1, t.frac));
                 // Each of the 12 segments covers about 8.3%; for example, 47% CPU gives
                 // Math.Round(5.64) = 6 lit segments.
                 int lit = (int)Math.Round(frac * seg);
-                for (int s2 = 0; s2 < seg; s2++)
+                for (int j = 0; j < seg; j++)
                 {
                     // Segments are stacked from the bottom up, so the lit ones always form a
                     // contiguous run from the base.
-                    double segY = bottom - (s2 + 1) * segH;
-                    dc.DrawRectangle(new SolidColorBrush(s2 < lit ? t.col : sk.Unlit), null,
+                    double segY = bottom - (j + 1) * segH;
+                    dc.DrawRectangle(new SolidColorBrush(j < lit ? t.col : sk.Unlit), null,
                         new Rect(x + 12, segY + 1, tileW - 24, segH - 2));
                 }
                 var lab = Txt(t.key, 9.5, sk.Dim, true);

@@ -121,26 +121,26 @@ public static class Theme {
     Changed?.Invoke();
   }
 
-  static readonly Dictionary<(Color,double),SolidColorBrush> _bc = new();
-  static readonly Dictionary<(Color,double,double),Pen> _pc = new();
+  static readonly Dictionary<(Color,double),SolidColorBrush> _brushCache = new();
+  static readonly Dictionary<(Color,double,double),Pen> _penCache = new();
 
   /// <summary>Frozen brush for a color, with optional opacity multiplier.</summary>
   public static SolidColorBrush Brush(Color c, double alpha=1) {
     // Key includes alpha, so the same colour at two opacities gives two entries.
-    if (_bc.TryGetValue((c,alpha),out var br)) return br;
+    if (_brushCache.TryGetValue((c,alpha),out var br)) return br;
     // Alpha scales the colour's own alpha: A=255, alpha=0.5 gives 127.
     br = new SolidColorBrush(Color.FromArgb((byte)(c.A*alpha), c.R, c.G, c.B));
     // Once past 4000 entries the whole cache is dropped rather than evicted piecemeal; brushes
     // already handed out stay valid.
-    br.Freeze(); if (_bc.Count>4000) _bc.Clear(); _bc[(c,alpha)] = br; return br;
+    br.Freeze(); if (_brushCache.Count>4000) _brushCache.Clear(); _brushCache[(c,alpha)] = br; return br;
   }
 
   /// <summary>Frozen pen for a color and thickness, with optional opacity multiplier.</summary>
   public static Pen Pen(Color c, double thick, double alpha=1) {
-    if (_pc.TryGetValue((c,thick,alpha),out var p)) return p;
+    if (_penCache.TryGetValue((c,thick,alpha),out var p)) return p;
     // Round joins and caps on both ends for every cached pen.
     p = new Pen(Brush(c, alpha), thick) { LineJoin=PenLineJoin.Round, StartLineCap=PenLineCap.Round, EndLineCap=PenLineCap.Round };
-    p.Freeze(); if (_pc.Count>4000) _pc.Clear(); _pc[(c,thick,alpha)] = p; return p;
+    p.Freeze(); if (_penCache.Count>4000) _penCache.Clear(); _penCache[(c,thick,alpha)] = p; return p;
   }
 
   /// <summary>

@@ -67,8 +67,8 @@ public sealed class Tray : IDisposable {
         using var dim = new SolidBrush(System.Drawing.Color.FromArgb(c.R/5, c.G/5, c.B/5));
         for (int i=0;i<7;i++) {
           // Seven bars two pixels apart from the bottom; level 7 lights (7+1)/2 = 4 bars.
-          int y = 14 - i*2, lvl=(level+1)/2;
-          g.FillRectangle(i < lvl ? bar : dim, 2, y, 12, 1);
+          int y = 14 - i*2, lit=(level+1)/2;
+          g.FillRectangle(i < lit ? bar : dim, 2, y, 12, 1);
         }
       }
       // GetHicon makes an unmanaged handle that Icon.FromHandle does not own, so it is destroyed
