@@ -150,8 +150,7 @@ public sealed class Graph : DrawnElement
             dc.DrawGeometry(null, Theme.Pen(col, s.Thickness), line);
             if (EndDots && !double.IsNaN(s.Last))
             {
-                double v0 = s.Last;
-                double y = plot.Bottom - Math.Max(0, Math.Min(1, v0 / max)) * (plot.Height - 2) - 1;
+                double y = plot.Bottom - Math.Max(0, Math.Min(1, s.Last / max)) * (plot.Height - 2) - 1;
                 // The end dot is fixed at plot.Right-2, matching where the newest sample lands.
                 dc.DrawEllipse(Theme.Brush(P.IsDark ? Colors.White : col), null, new Point(plot.Right - 2, y), 2.2, 2.2);
             }

@@ -233,8 +233,7 @@ public sealed class MainWindow : Window
         var themes = new MenuItem { Header = "Theme" };
         foreach (var t in Theme.Names)
         {
-            var tn = t;
-            themes.Items.Add(K.MI(t, () => SetTheme(tn)));
+            themes.Items.Add(K.MI(t, () => SetTheme(t)));
         }
         view.Items.Add(themes);
 
@@ -264,9 +263,8 @@ public sealed class MainWindow : Window
             var cm = new ContextMenu { PlacementTarget = themeBtn, Placement = System.Windows.Controls.Primitives.PlacementMode.Top };
             foreach (var t in Theme.Names)
             {
-                var tn = t;
                 var mi = new MenuItem { Header = t, IsCheckable = true, IsChecked = Theme.Current.Name == t };
-                mi.Click += (_, _) => SetTheme(tn);
+                mi.Click += (_, _) => SetTheme(t);
                 cm.Items.Add(mi);
             }
             cm.Items.Add(new Separator());
@@ -585,7 +583,7 @@ public sealed class MainWindow : Window
 
     private void Snap(string dir, string name)
     {
-        var el = (FrameworkElement)Content!; SnapEl(el, Path.Combine(dir, name));
+        SnapEl((FrameworkElement)Content!, Path.Combine(dir, name));
     }
 
     private void SnapEl(FrameworkElement el, string file)

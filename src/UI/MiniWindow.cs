@@ -127,8 +127,7 @@ public sealed class MiniWindow : Window
             // clamping at zero covers square skins.
             dc.DrawRoundedRectangle(new SolidColorBrush(sk.Header), null, new Rect(4, 4, w - 8, 22), Math.Max(0, sk.Radius - 4), Math.Max(0, sk.Radius - 4));
             var font = sk.Mono ? new FontFamily("Consolas") : Theme.UiFont;
-            var ty = Txt(sk.Mono ? "PULSETM" : "PulseTM", 11, sk.Title, true);
-            dc.DrawText(ty, new Point(12, 7));
+            dc.DrawText(Txt(sk.Mono ? "PULSETM" : "PulseTM", 11, sk.Title, true), new Point(12, 7));
             var s = Snap;
             if (s == null) return;
 
