@@ -44,7 +44,7 @@ namespace PulseTM.Pages
 
             var filter = K.Row();
             foreach (var f in new[] { "All", "App crash", "App hang", "Blue screen", "Shutdowns", "Hardware error (WHEA)", "Service crashed" })
-            { var v = f; filter.Children.Add(K.Chip(f, "relchip", f == "All", () => { _kind = v; Apply(); })); }
+            { filter.Children.Add(K.Chip(f, "relchip", f == "All", () => { _kind = f; Apply(); })); }
             var bar = K.Col(filter, K.M(_notes, 2, 6, 0, 6));
             _notes.TextWrapping = TextWrapping.Wrap;
             Grid.SetRow(bar, 3); Children.Add(bar);

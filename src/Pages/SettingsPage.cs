@@ -26,8 +26,7 @@ public sealed class SettingsPage : PageBase
         var themes = K.Row();
         foreach (var n in Theme.Names)
         {
-            var tn = n;
-            themes.Children.Add(K.Chip(n, "settheme", Theme.Current.Name == n, () => { Theme.Apply(tn); st.Theme = tn; st.Save(); }));
+            themes.Children.Add(K.Chip(n, "settheme", Theme.Current.Name == n, () => { Theme.Apply(n); st.Theme = n; st.Save(); }));
         }
         p.Children.Add(themes);
         // The current theme is reapplied so the glow change shows without picking a theme again.
@@ -38,10 +37,9 @@ public sealed class SettingsPage : PageBase
         var speed = K.Row();
         foreach (var (l, v) in new[] { ("0.5 s", 0.5), ("1 s", 1d), ("2 s", 2d), ("4 s", 4d) })
         {
-            var ss = v;
             // The doubles are compared with a 0.01 tolerance so a stored interval like 0.5 still
             // highlights its chip after a save and load round trip.
-            speed.Children.Add(K.Chip(l, "setspeed", Math.Abs(st.Interval - v) < 0.01, () => { st.Interval = ss; App.Sampler.IntervalSec = ss; st.Save(); }));
+            speed.Children.Add(K.Chip(l, "setspeed", Math.Abs(st.Interval - v) < 0.01, () => { st.Interval = v; App.Sampler.IntervalSec = v; st.Save(); }));
         }
         p.Children.Add(K.M(K.Row(K.M(K.T("Update speed"), 0, 0, 14, 0), speed), 0, 4, 0, 6));
         Check(p, "Always on top", st.AlwaysOnTop, v => { st.AlwaysOnTop = v; MainWindow.Instance.Topmost = v; });
