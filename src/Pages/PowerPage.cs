@@ -89,11 +89,11 @@ public sealed class PowerPage : PageBase
                 if (Native.PowerEnumerate(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 16, i, buf, ref size) != 0) break;
                 var g = Marshal.PtrToStructure<Guid>(buf);
                 var name = PlanName(g);
-                bool isA = g == active;
-                if (isA) _plan.Text = name;
+                bool isActive = g == active;
+                if (isActive) _plan.Text = name;
                 // g is a fresh local on each loop pass, so every button captures its own scheme;
                 // after switching, the list is rebuilt to move the highlight.
-                var b = K.Btn(name, () => { var gg = g; if (Native.PowerSetActiveScheme(IntPtr.Zero, ref gg) != 0) Dialogs.Error("Couldn't switch power plan."); LoadPlans(); }, isA ? "\uE73E" : "\uE945", isA ? "AccentBtn" : "Btn");
+                var b = K.Btn(name, () => { var scheme = g; if (Native.PowerSetActiveScheme(IntPtr.Zero, ref scheme) != 0) Dialogs.Error("Couldn't switch power plan."); LoadPlans(); }, isActive ? "\uE73E" : "\uE945", isActive ? "AccentBtn" : "Btn");
                 b.Margin = new Thickness(0, 0, 8, 6);
                 _plans.Children.Add(b);
             }

@@ -123,11 +123,11 @@ public sealed class SettingsPage : PageBase
         using (var key = Registry.LocalMachine.OpenSubKey(Ifeo)) dbg = key?.GetValue("Debugger") as string;
         // The match is a case-insensitive substring test, so a Debugger value set by some other
         // tool still counts as not replaced.
-        var r1 = K.T(dbg != null && dbg.Contains("PulseTM", System.StringComparison.OrdinalIgnoreCase)
+        var replaceText = K.T(dbg != null && dbg.Contains("PulseTM", System.StringComparison.OrdinalIgnoreCase)
             ? "PulseTM currently opens instead of Task Manager (Ctrl+Shift+Esc, taskbar menu)."
             : "Make Ctrl+Shift+Esc and the taskbar's Task Manager entry open PulseTM. Needs administrator rights; fully reversible.", 12, "TextDim");
-        r1.TextWrapping = System.Windows.TextWrapping.Wrap;
-        p.Children.Add(r1);
+        replaceText.TextWrapping = System.Windows.TextWrapping.Wrap;
+        p.Children.Add(replaceText);
         p.Children.Add(K.M(K.Row(
             K.Btn("Replace Task Manager", () => SetReplace(true), "\uE73E", "Btn"),
             K.M(K.Btn("Restore Windows Task Manager", () => SetReplace(false), "\uE7A7", "Btn"), 8, 0, 0, 0)), 0, 6, 0, 0));
