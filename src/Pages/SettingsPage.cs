@@ -26,8 +26,7 @@ public sealed class SettingsPage : PageBase
         var themes = K.Row();
         foreach (var n in Theme.Names)
         {
-            var tn = n;
-            themes.Children.Add(K.Chip(n, "settheme", Theme.Current.Name == n, () => { Theme.Apply(tn); st.Theme = tn; st.Save(); }));
+            themes.Children.Add(K.Chip(n, "settheme", Theme.Current.Name == n, () => { Theme.Apply(n); st.Theme = n; st.Save(); }));
         }
         p.Children.Add(themes);
         // The current theme is reapplied so the glow change shows without picking a theme again.
@@ -38,10 +37,9 @@ public sealed class SettingsPage : PageBase
         var speed = K.Row();
         foreach (var (l, v) in new[] { ("0.5 s", 0.5), ("1 s", 1d), ("2 s", 2d), ("4 s", 4d) })
         {
-            var ss = v;
             // The doubles are compared with a 0.01 tolerance so a stored interval like 0.5 still
             // highlights its chip after a save and load round trip.
-            speed.Children.Add(K.Chip(l, "setspeed", Math.Abs(st.Interval - v) < 0.01, () => { st.Interval = ss; App.Sampler.IntervalSec = ss; st.Save(); }));
+            speed.Children.Add(K.Chip(l, "setspeed", Math.Abs(st.Interval - v) < 0.01, () => { st.Interval = v; App.Sampler.IntervalSec = v; st.Save(); }));
         }
         p.Children.Add(K.M(K.Row(K.M(K.T("Update speed"), 0, 0, 14, 0), speed), 0, 4, 0, 6));
         Check(p, "Always on top", st.AlwaysOnTop, v => { st.AlwaysOnTop = v; MainWindow.Instance.Topmost = v; });
@@ -125,11 +123,11 @@ public sealed class SettingsPage : PageBase
         using (var key = Registry.LocalMachine.OpenSubKey(Ifeo)) dbg = key?.GetValue("Debugger") as string;
         // The match is a case-insensitive substring test, so a Debugger value set by some other
         // tool still counts as not replaced.
-        var r1 = K.T(dbg != null && dbg.Contains("PulseTM", System.StringComparison.OrdinalIgnoreCase)
+        var replaceText = K.T(dbg != null && dbg.Contains("PulseTM", System.StringComparison.OrdinalIgnoreCase)
             ? "PulseTM currently opens instead of Task Manager (Ctrl+Shift+Esc, taskbar menu)."
             : "Make Ctrl+Shift+Esc and the taskbar's Task Manager entry open PulseTM. Needs administrator rights; fully reversible.", 12, "TextDim");
-        r1.TextWrapping = System.Windows.TextWrapping.Wrap;
-        p.Children.Add(r1);
+        replaceText.TextWrapping = System.Windows.TextWrapping.Wrap;
+        p.Children.Add(replaceText);
         p.Children.Add(K.M(K.Row(
             K.Btn("Replace Task Manager", () => SetReplace(true), "\uE73E", "Btn"),
             K.M(K.Btn("Restore Windows Task Manager", () => SetReplace(false), "\uE7A7", "Btn"), 8, 0, 0, 0)), 0, 6, 0, 0));
