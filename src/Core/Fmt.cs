@@ -9,7 +9,7 @@ public static class Fmt
     /// Binary (1024-step) units; values past 1024 PB stay in PB rather than running off the end of
     /// the array.
     /// </summary>
-    static readonly string[] U = { "B", "KB", "MB", "GB", "TB", "PB" };
+    static readonly string[] Units = { "B", "KB", "MB", "GB", "TB", "PB" };
 
     /// <summary>123456789 → "117.7 MB".</summary>
     public static string Bytes(double b, int dec = 1)
@@ -17,11 +17,11 @@ public static class Fmt
         // NaN shows as a dash; negative values keep their sign and are scaled by magnitude.
         if (double.IsNaN(b)) return "—";
         int i = 0; double d = Math.Abs(b);
-        while (d >= 1024 && i < U.Length - 1) { d /= 1024; i++; }
+        while (d >= 1024 && i < Units.Length - 1) { d /= 1024; i++; }
         string sign = b < 0 ? "-" : "";
         // Whole bytes get no decimals, e.g. 512 → "512 B"; 123456789 / 1024 / 1024 = 117.74 →
         // "117.7 MB".
-        return sign + d.ToString(i == 0 ? "0" : "0." + new string('0', dec)) + " " + U[i];
+        return sign + d.ToString(i == 0 ? "0" : "0." + new string('0', dec)) + " " + Units[i];
     }
     public static string Rate(double bps) => double.IsNaN(bps) ? "—" : Bytes(bps) + "/s";
 

@@ -35,7 +35,7 @@ sealed class PdhQuery : IDisposable
     private const uint PDH_FMT_NOSCALE = 0x00001000;
     private const uint PDH_MORE_DATA = 0x800007D2;
 
-    private nint _q;
+    private nint _query;
     public bool Ok { get; private set; }
     private readonly Dictionary<string, nint> _counters = new();
 
@@ -43,12 +43,12 @@ sealed class PdhQuery : IDisposable
     /// When opening fails, Ok stays false and every later Add returns false and Collect does
     /// nothing.
     /// </summary>
-    public PdhQuery() => Ok = PdhOpenQuery(null, 0, out _q) == 0;
+    public PdhQuery() => Ok = PdhOpenQuery(null, 0, out _query) == 0;
 
     public bool Add(string key, string path)
     {
         if (!Ok) return false;
-        if (PdhAddEnglishCounter(_q, path, 0, out var c) != 0) return false;
+        if (PdhAddEnglishCounter(_query, path, 0, out var c) != 0) return false;
         // Adding the same key again replaces the stored handle, while the earlier counter stays in
         // the query.
         _counters[key] = c;
@@ -56,7 +56,7 @@ sealed class PdhQuery : IDisposable
     }
 
     public bool Has(string key) => _counters.ContainsKey(key);
-    public void Collect() { if (Ok) PdhCollectQueryData(_q); }
+    public void Collect() { if (Ok) PdhCollectQueryData(_query); }
 
     public Dictionary<string, double> Read(string key)
     {
@@ -104,5 +104,5 @@ sealed class PdhQuery : IDisposable
         return sum;
     }
 
-    public void Dispose() { if (_q != 0) { PdhCloseQuery(_q); _q = 0; } }
+    public void Dispose() { if (_query != 0) { PdhCloseQuery(_query); _query = 0; } }
 }

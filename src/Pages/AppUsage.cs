@@ -57,7 +57,7 @@ public static class AppUsage
 
     // The sampler thread adds to the history while the UI thread reads and clears it.
     static readonly object _lock = new();
-    static History _h = new();
+    static History _history = new();
 
     static string FilePath => Path.Combine(App.DataDir, "apphistory.json");
 
@@ -68,27 +68,27 @@ public static class AppUsage
             if (File.Exists(FilePath))
             {
                 var h = History.FromJson(File.ReadAllText(FilePath));
-                lock (_lock) _h = h;
+                lock (_lock) _history = h;
             }
         }
         // An unreadable file starts a new history; the next Save replaces it.
         catch (Exception ex) { App.Log("App history load: " + ex.Message); }
-        sampler.Sampled += s => { lock (_lock) _h.Add(s, sampler.LogicalCount); };
+        sampler.Sampled += s => { lock (_lock) _history.Add(s, sampler.LogicalCount); };
     }
 
     public static void Save()
     {
         string json;
-        lock (_lock) json = _h.ToJson();
+        lock (_lock) json = _history.ToJson();
         try { File.WriteAllText(FilePath, json); }
         catch (Exception ex) { App.Log("App history save: " + ex.Message); }
     }
 
-    public static DateTime Since { get { lock (_lock) return _h.Since; } }
+    public static DateTime Since { get { lock (_lock) return _history.Since; } }
 
     /// <summary>Copies, so the page can read them while sampling goes on.</summary>
     public static List<Record> Records()
     {
-        lock (_lock) return _h.Apps.Values.Select(r => r.Copy()).ToList();
+        lock (_lock) return _history.Apps.Values.Select(r => r.Copy()).ToList();
     }
 }
