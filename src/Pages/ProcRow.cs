@@ -11,7 +11,7 @@ using Drawing = System.Drawing;
 
 namespace PulseTM.Pages
 {
-    /// <summary>Observable row - mutated in place so the ListView scroll position is preserved
+    /// <summary>Observable row - mutated in place so the DataGrid scroll position is preserved
     ///         and DataTemplate triggers (hover/selection) keep working.</summary>
     public sealed class ProcRow : INotifyPropertyChanged
     {
@@ -19,7 +19,7 @@ namespace PulseTM.Pages
         /// Info, Key, RiskLevel and Visible are plain fields with no change notification. Writing
         /// them does not refresh any binding, and WPF bindings cannot target fields.
         /// </summary>
-        public PulseTM.Core.ProcInfo Info;
+        public ProcInfo Info;
 
         public string Key;
         private string _name, _status, _user, _cpuT, _memT, _readT, _writeT,
