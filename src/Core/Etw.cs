@@ -37,18 +37,18 @@ public static class Etw
     /// Only TakeNetRates reads or writes this plain Dictionary, so that method must not run on two
     /// threads at once.
     /// </summary>
-    static readonly System.Collections.Generic.Dictionary<int, (long s, long r)> _prevNet = new();
-    static readonly System.Collections.Generic.List<Thread> _threads = new();   // ProcessTrace 会常驻;静态字段引用让它们不被 GC
+    static readonly Dictionary<int, (long s, long r)> _prevNet = new();
+    static readonly List<Thread> _threads = new();   // ProcessTrace 会常驻;静态字段引用让它们不被 GC
     /// <summary>
     /// Native code holds function pointers made from these delegates; keeping them referenced stops
     /// the GC from collecting a callback ProcessTrace is still calling.
     /// </summary>
-    static readonly System.Collections.Generic.List<RecordCallback> _keepAlive = new();
+    static readonly List<RecordCallback> _keepAlive = new();
     /// <summary>
     /// StartSession appends each handle before enabling providers, and EnableTraceEx2 takes the
     /// newest one through [^1].
     /// </summary>
-    static readonly System.Collections.Generic.List<ulong> _sessions = new();
+    static readonly List<ulong> _sessions = new();
 
     public static bool NetworkActive { get; private set; }
     public static bool FramesActive { get; private set; }
@@ -57,7 +57,7 @@ public static class Etw
     sealed class FrameLog
     {
         public readonly object Sync = new();
-        public System.Collections.Generic.List<long> Stamps = new(256);
+        public List<long> Stamps = new(256);
         /// <summary>
         /// Timestamp of the most recent Present; TakeFrameStats drops a process from _frames once
         /// this is more than 5 s old.
@@ -269,9 +269,9 @@ public static class Etw
     }
 
     /// 各进程自上次调用以来按 Δt 折算出的发送/接收速率(字节/秒)。
-    public static System.Collections.Generic.Dictionary<int, (double send, double recv)> TakeNetRates(double dt)
+    public static Dictionary<int, (double send, double recv)> TakeNetRates(double dt)
     {
-        var res = new System.Collections.Generic.Dictionary<int, (double, double)>();
+        var res = new Dictionary<int, (double, double)>();
         foreach (var kv in _net)
         {
             long s = Interlocked.Read(ref kv.Value.Sent), r = Interlocked.Read(ref kv.Value.Recv);
@@ -323,14 +323,14 @@ public static class Etw
 
     // 相邻 Present 时间戳之差即帧间隔。
     // 每次取走后保留最后一个 stamp,让下一区间的第一帧也能跟本区间的最后一帧做差。
-    public static System.Collections.Generic.Dictionary<int, FrameStats> TakeFrameStats()
+    public static Dictionary<int, FrameStats> TakeFrameStats()
     {
-        var res = new System.Collections.Generic.Dictionary<int, FrameStats>();
+        var res = new Dictionary<int, FrameStats>();
         // Stamps arrive as system time (FILETIME), so the 5 s age check needs the same clock.
         long now = DateTime.UtcNow.ToFileTimeUtc();
         foreach (var kv in _frames)
         {
-            System.Collections.Generic.List<long> stamps;
+            List<long> stamps;
             lock (kv.Value.Sync)
             {
                 stamps = kv.Value.Stamps;
@@ -343,7 +343,7 @@ public static class Etw
             // for over 5 s is removed.
             if (stamps.Count < 3) { if ((now - kv.Value.Last) * TicksToMs > 5000) _frames.TryRemove(kv.Key, out _); continue; }
 
-            var ms = new System.Collections.Generic.List<double>(stamps.Count - 1);
+            var ms = new List<double>(stamps.Count - 1);
             for (int i = 1; i < stamps.Count; i++)
             {
                 double d = (stamps[i] - stamps[i - 1]) * TicksToMs;

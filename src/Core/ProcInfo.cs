@@ -72,7 +72,7 @@ public sealed class GpuSample
     public double CoreMHz = double.NaN;
     public double MemMHz = double.NaN;
     public double FanPct = double.NaN;
-    public System.Collections.Generic.Dictionary<string, double> Engines = new();   // engtype → %
+    public Dictionary<string, double> Engines = new();   // engtype → %
 }
 
 public sealed class DiskSample

@@ -39,7 +39,7 @@ public sealed class DiskSpacePage : PageBase
         Grid.SetRow(_targets, 1); Children.Add(_targets);
 
         _status.TextWrapping = TextWrapping.Wrap;
-        var top = K.Col(_status, PowerPage.Grid_(("Scanned size", _size), ("Files", _files), ("Folders", _folders), ("Unreadable folders", _denied), ("Time taken", _time)));
+        var top = K.Col(_status, PowerPage.FigureRow(("Scanned size", _size), ("Files", _files), ("Folders", _folders), ("Unreadable folders", _denied), ("Time taken", _time)));
         Grid.SetRow(top, 2); Children.Add(top);
 
         _tree.SetResourceReference(Control.BackgroundProperty, "Panel");

@@ -47,14 +47,14 @@ public sealed class PowerPage : PageBase
 
         var scroll = K.Scroll(K.Col(
             K.T("Power plan (click to switch)", 13, "TextDim"), _plans,
-            Grid_(("Active plan",_plan),("Power source",_ac),("Battery",_battery)),
+            FigureRow(("Active plan",_plan),("Power source",_ac),("Battery",_battery)),
             side,
             K.M(K.T("CPU", 15, "Clock", FontWeights.SemiBold), 0, 12, 0, 0),
-            Grid_(("Effective clock",_cpuEff),("Base clock",_cpuBase),("OS frequency limit",_cpuLimit),("Throttling",_throttle)),
+            FigureRow(("Effective clock",_cpuEff),("Base clock",_cpuBase),("OS frequency limit",_cpuLimit),("Throttling",_throttle)),
             K.T("Per logical processor — effective clock", 12, "TextDim"),
             K.M(_cores, 0, 4, 0, 10),
             K.M(K.T("GPU", 15, "Gpu", FontWeights.SemiBold), 0, 6, 0, 0),
-            Grid_(("Board power",_gpuW),("Power limit",_gpuLimit),("Core clock",_gpuClk),("Memory clock",_gpuMem),("Temperature",_gpuTemp),("Fan",_gpuFan)),
+            FigureRow(("Board power",_gpuW),("Power limit",_gpuLimit),("Core clock",_gpuClk),("Memory clock",_gpuMem),("Temperature",_gpuTemp),("Fan",_gpuFan)),
             Note()));
         Grid.SetRow(scroll, 1); Children.Add(scroll);
     }
@@ -208,7 +208,7 @@ public sealed class PowerPage : PageBase
     /// <summary>
     /// Each label/value pair gets its own equal-width column, all in one row.
     /// </summary>
-    internal static Grid Grid_(params (string label, TextBlock val)[] items)
+    internal static Grid FigureRow(params (string label, TextBlock val)[] items)
     {
         var grid = new Grid { Margin = new Thickness(0, 8, 0, 8) };
         for (int i = 0; i < items.Length; i++)

@@ -81,7 +81,7 @@ public sealed class SensorsPage : PageBase
                 var v = Enumerable.Range(0, 7).Select(_ => K.T("—", 17)).ToArray();
                 _gpuRows.Add((g.Name, v));
                 var card = K.Card(K.Col(K.T(g.Name, 13, "Gpu", FontWeights.SemiBold),
-                    PowerPage.Grid_(("Temperature", v[0]), ("Board power", v[1]), ("Power limit", v[2]), ("Core clock", v[3]),
+                    PowerPage.FigureRow(("Temperature", v[0]), ("Board power", v[1]), ("Power limit", v[2]), ("Core clock", v[3]),
                                     ("Memory clock", v[4]), ("Fan", v[5]), ("Memory", v[6]))), "Border", new Thickness(12, 8, 12, 4));
                 _gpus.Children.Add(K.M(card, 0, 0, 0, 8));
             }
